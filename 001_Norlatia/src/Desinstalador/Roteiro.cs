@@ -28,7 +28,7 @@ namespace Norlatia.Desinstalador
             get
             {
                 return Servico == "ausente" && Regras.Count == 0 && !TemServidor && !TemPdv && !TemRetaguarda && !TemDados
-                    && VersoesGuardadas + Atalhos + Itens + Desinstaladores + Pareamentos.Count == 0;
+                    && VersoesGuardadas + Atalhos + Itens + Desinstaladores == 0;
             }
         }
 

@@ -78,7 +78,7 @@ namespace Norlatia.Desinstalador
         {
             List<string> l = new List<string>();
             if (inv.TemServidor) l.Add("O servidor da loja");
-            if (inv.Servico != "ausente") l.Add("O serviço do Windows do servidor da loja (" + inv.Servico + ")");
+            if (inv.Servico != "ausente") l.Add("O serviço do Windows (" + inv.Servico + ")");
             List<string> programas = new List<string>();
             if (inv.TemPdv) programas.Add("o PDV");
             if (inv.TemRetaguarda) programas.Add("a Retaguarda");
@@ -161,7 +161,7 @@ namespace Norlatia.Desinstalador
     public sealed class TelaResumo : Tela
     {
         public override string Titulo { get { return "Confira antes de desinstalar"; } }
-        public override string Subtitulo { get { return "Nada foi alterado neste computador até aqui. Os passos rodam um depois do outro, na próxima tela."; } }
+        public override string Subtitulo { get { return "Nada foi alterado neste computador até aqui. A desinstalação começa em Desinstalar."; } }
         public override string TextoDoAvancar { get { return "Desinstalar"; } }
 
         public TelaResumo(JanelaDesinstalador j) : base(j)
@@ -183,15 +183,9 @@ namespace Norlatia.Desinstalador
             fica.Add("Os dados de cada usuário do PDV e da Retaguarda");
 
             Desenho.Rotulo(this, "Sai deste computador", 8, 2, 344, 20, Ui.Negrito, SystemColors.ControlText, ContentAlignment.MiddleLeft);
-            int y1 = Desenho.Lista(this, sai, 8, 24, 344, Ui.Fonte, SystemColors.ControlText);
+            Desenho.Lista(this, sai, 8, 24, 344, Ui.Fonte, SystemColors.ControlText);
             Desenho.Rotulo(this, "Fica neste computador", 368, 2, 344, 20, Ui.Negrito, SystemColors.ControlText, ContentAlignment.MiddleLeft);
-            int y2 = Desenho.Lista(this, fica, 368, 24, 344, Ui.Fonte, SystemColors.ControlText);
-
-            int y = Math.Max(y1, y2) + 12;
-            Desenho.Rotulo(this, "Passos", 8, y, 704, 20, Ui.Negrito, SystemColors.ControlText, ContentAlignment.MiddleLeft);
-            y += 22;
-            int n = 1;
-            foreach (Passo p in j.Passos) y = new LinhaDoPasso(this, p, n++).Colocar(y, 22);
+            Desenho.Lista(this, fica, 368, 24, 344, Ui.Fonte, SystemColors.ControlText);
         }
     }
 
