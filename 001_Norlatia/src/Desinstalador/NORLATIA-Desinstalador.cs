@@ -299,9 +299,9 @@ namespace Norlatia.Desinstalador
             if (Nada && codigo == 0) return;
 
             if (cur != null && cur.Estado == EstadoDoPasso.Andando) Concluir(cur);
-            // Steps the script never announced stay NaoFeito with a detail saying so, which makes
-            // faltou true below.
-            foreach (Passo p in passos) if (p.Estado == EstadoDoPasso.NaoFeito)
+            // Steps the script never announced are still AFazer; they become NaoFeito with a detail
+            // saying so, which makes faltou true below.
+            foreach (Passo p in passos) if (p.Estado == EstadoDoPasso.AFazer)
             {
                 p.Estado = EstadoDoPasso.NaoFeito;
                 p.Detalhe = "não informado pelo desinstalador";
@@ -340,7 +340,7 @@ namespace Norlatia.Desinstalador
         private void Faltam()
         {
             // Runs after the running step is set Falhou, so that step keeps its failure.
-            foreach (Passo p in passos) if (p.Estado == EstadoDoPasso.NaoFeito || p.Estado == EstadoDoPasso.Andando)
+            foreach (Passo p in passos) if (p.Estado == EstadoDoPasso.AFazer || p.Estado == EstadoDoPasso.Andando)
             {
                 p.Estado = EstadoDoPasso.NaoFeito;
                 p.Detalhe = "não feito";
