@@ -18,7 +18,7 @@ namespace Norlatia.Desinstalador
         public long ArquivosDosDados, BytesDosDados;
         // -1: não deu para medir.
         public long LivreNoDisco = -1;
-        // Onde o instalador põe tudo no Windows, até a procura dizer outra coisa.
+        // Os lugares do instalador no Windows; a procura troca os dados e a pasta da cópia.
         public string Norlatia = @"C:\Program Files\NORLATIA";
         public string Dados = @"C:\ProgramData\Norlatia";
         public string PastaBackup = @"C:\NORLATIA-Backup";

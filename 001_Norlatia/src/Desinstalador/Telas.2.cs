@@ -88,7 +88,8 @@ namespace Norlatia.Desinstalador
             if (inv.Atalhos > 0) outros.Add(inv.Atalhos + (inv.Atalhos == 1 ? " atalho" : " atalhos"));
             if (inv.VersoesGuardadas > 0) outros.Add(inv.VersoesGuardadas + (inv.VersoesGuardadas == 1 ? " versão guardada" : " versões guardadas"));
             if (inv.ItensParaRemover > 0) outros.Add(Cor.N(inv.ItensParaRemover) + " itens do instalador (pastas, arquivos, registro e desinstaladores)");
-            if (outros.Count > 0) l.Add(Roteiro.Juntar(outros).Substring(0, 1).ToUpper() + Roteiro.Juntar(outros).Substring(1));
+            string resto = Roteiro.Juntar(outros);
+            if (resto.Length > 0) l.Add(char.ToUpper(resto[0]) + resto.Substring(1));
             return l;
         }
 
