@@ -456,7 +456,7 @@ namespace Norlatia.Desinstalador
         {
             using (Bitmap bmp = new Bitmap(j.Width, j.Height))
             {
-                j.DrawToBitmap(bmp, new Rectangle(0, 0, j.Width, j.Height));
+                Ui.Foto(j, bmp);
                 bmp.Save(Path.Combine(pasta, nome + ".png"), System.Drawing.Imaging.ImageFormat.Png);
             }
         }
@@ -625,7 +625,7 @@ namespace Norlatia.Desinstalador
                 Application.DoEvents();
                 using (Bitmap bmp = new Bitmap(f.Width, f.Height))
                 {
-                    f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                    Ui.Foto(f, bmp);
                     bmp.Save(Path.Combine(pasta, nome + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                 }
             };

@@ -47,6 +47,27 @@ namespace Norlatia.Instalador
             return b;
         }
 
+        // Foto da janela com tudo o que tem dentro. No Mono o DrawToBitmap desenha só o próprio
+        // controle, sem os filhos: lá cada controle é desenhado por cima, no seu lugar.
+        public static void Foto(Control janela, Bitmap bmp)
+        {
+            janela.DrawToBitmap(bmp, new Rectangle(0, 0, janela.Width, janela.Height));
+            if (Type.GetType("Mono.Runtime") == null) return;
+            Point o = janela.PointToScreen(Point.Empty);
+            using (Graphics g = Graphics.FromImage(bmp)) Desenhar(janela, g, new Point(o.X - janela.Left, o.Y - janela.Top));
+        }
+
+        private static void Desenhar(Control c, Graphics g, Point o)
+        {
+            using (Bitmap b = new Bitmap(Math.Max(1, c.Width), Math.Max(1, c.Height)))
+            {
+                c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
+                g.DrawImage(b, o.X, o.Y);
+            }
+            for (int i = c.Controls.Count - 1; i >= 0; i--)
+                if (c.Controls[i].Visible) Desenhar(c.Controls[i], g, new Point(o.X + c.Controls[i].Left, o.Y + c.Controls[i].Top));
+        }
+
         // Rótulo com o campo embaixo, para os formulários ficarem certos sem contas à mão.
         public static TextBox Linha(Control pai, string rotulo, int x, int y, int w, bool senha)
         {

@@ -150,7 +150,7 @@ namespace Norlatia.Instalador {
                 // painted before the capture.
                 Application.DoEvents();
                 using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(f.Width, f.Height)) {
-                    f.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, f.Width, f.Height));
+                    Ui.Foto(f, bmp);
                     bmp.Save(Path.Combine(pasta, nome + ".png"),
                         System.Drawing.Imaging.ImageFormat.Png);
                 }
@@ -517,7 +517,7 @@ namespace Norlatia.Instalador {
                 if (f == null) return false;
                 using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(f.Width, f.Height))
                 {
-                    f.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, f.Width, f.Height));
+                    Ui.Foto(f, bmp);
                     bmp.Save(Convert.ToString(p["foto"]), System.Drawing.Imaging.ImageFormat.Png);
                 }
                 return true;
