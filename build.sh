@@ -6,6 +6,24 @@ cd "$(dirname "$0")"
 mkdir -p build/ImprimirRaw
 gcc -shared -fPIC -O2 -Wall -o build/ImprimirRaw/libwinspool.drv.so stubs/spooler/winspool.c
 dotnet build -nologo -v q 003_NorlatiaImprimirRaw/ImprimirRaw/ImprimirRaw.csproj
+
+# The installer's package: stubs/kit plus the built programs, zipped (entry names are the kit's
+# relative paths) and embedded in NORLATIA-Instalador.exe; the updater is the same package plus
+# ATUALIZADOR.txt and NOVIDADES.txt, built apart into build/Atualizador.
+dotnet build -nologo -v q 001_Norlatia/Desinstalador/Desinstalador.csproj
+rm -rf build/kit build/kit-atualizador build/kit.zip build/kit-atualizador.zip
+cp -r stubs/kit build/kit
+cp build/Desinstalador/NORLATIA-Desinstalador.exe build/kit/servico/
+# stand-ins do kit: the C# stand-ins that the package carries are built here into build/kit/...
+# suporte-remoto/ (002): NORLATIA-Suporte.exe, the RustDesk stand-in, RustDesk2.modelo.toml and
+# suporte.json with the SHA-256 of each file go into build/kit/suporte-remoto here.
+cp -r build/kit build/kit-atualizador
+cp stubs/atualizador/ATUALIZADOR.txt stubs/atualizador/NOVIDADES.txt build/kit-atualizador/
+(cd build/kit && zip -qrXD ../kit.zip .)
+(cd build/kit-atualizador && zip -qrXD ../kit-atualizador.zip .)
+dotnet build -nologo -v q 001_Norlatia/Instalador/Instalador.csproj -p:Kit="$PWD/build/kit.zip"
+dotnet build -nologo -v q 001_Norlatia/Instalador/Instalador.csproj -p:Kit="$PWD/build/kit-atualizador.zip" \
+  -p:OutputPath="$PWD/build/Atualizador/" -p:IntermediateOutputPath="$PWD/build/obj-atualizador/"
 if [ "${1:-}" != "--sem-testes" ]; then
   xvfb-run -a dotnet test -nologo tests/Norlatia.Testes.csproj
 fi
