@@ -15,6 +15,11 @@ rm -rf build/kit build/kit-atualizador build/kit.zip build/kit-atualizador.zip
 cp -r stubs/kit build/kit
 cp build/Desinstalador/NORLATIA-Desinstalador.exe build/kit/servico/
 # stand-ins do kit: the C# stand-ins that the package carries are built here into build/kit/...
+mkdir -p build/kit/node "build/kit/programas/NORLATIA PDV-win32-x64" "build/kit/programas/NORLATIA Retaguarda-win32-x64"
+mcs -nologo -out:build/kit/node/node.exe stubs/programas/Node.cs
+mcs -nologo -r:System.Web.Extensions -out:build/kit/servico/NorlatiaServidor.exe stubs/programas/NorlatiaServidor.cs
+mcs -nologo -r:System.Web.Extensions -out:"build/kit/programas/NORLATIA PDV-win32-x64/NORLATIA PDV.exe" stubs/programas/ProgramaNorlatia.cs
+mcs -nologo -r:System.Web.Extensions -out:"build/kit/programas/NORLATIA Retaguarda-win32-x64/NORLATIA Retaguarda.exe" stubs/programas/ProgramaNorlatia.cs
 # suporte-remoto/ (002): NORLATIA-Suporte.exe, the RustDesk stand-in, RustDesk2.modelo.toml and
 # suporte.json with the SHA-256 of each file go into build/kit/suporte-remoto here.
 cp -r build/kit build/kit-atualizador
