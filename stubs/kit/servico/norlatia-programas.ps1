@@ -8,7 +8,6 @@ param(
 $ErrorActionPreference = 'Stop'
 $ProgressPreference = 'SilentlyContinue'
 $Carimbo = Get-Date -Format 'yyyyMMdd-HHmmss'
-$Versoes = Join-Path (Split-Path $Para) 'versoes'
 $Quais = @{ pdv = 'NORLATIA PDV-win32-x64', 'NORLATIA PDV'; retaguarda = 'NORLATIA Retaguarda-win32-x64', 'NORLATIA Retaguarda' }
 
 function Parou([string]$porque) { Write-Host "PAROU: $porque"; exit 1 }
@@ -30,8 +29,7 @@ foreach ($q in $Programas.Split(',')) {
     $alvo = Join-Path $Para $pasta
     if (-not $Simular -and (Get-Process -Name $nome -ErrorAction SilentlyContinue)) { Parou "feche o $nome antes de continuar." }
     if (Test-Path -LiteralPath $alvo) {
-        $guarda = Join-Path $Versoes "$pasta-$Carimbo"
-        New-Item -ItemType Directory -Force $Versoes | Out-Null
+        $guarda = "$alvo.anterior-$Carimbo"
         # O atualizador deixa no lugar o que não mudou (o motor de tela) e troca só o resto.
         if ($Atualizador) { Copy-Item -LiteralPath $alvo $guarda -Recurse } else { Move-Item -LiteralPath $alvo $guarda }
         Write-Host "$nome`: a versao instalada ficou em $guarda"
@@ -53,7 +51,7 @@ foreach ($q in $Programas.Split(',')) {
 
 # Versões guardadas além da mais nova de cada programa vão embora.
 $velhos = @()
-foreach ($pasta in $feitos) { $velhos += @(Get-ChildItem -LiteralPath $Versoes -Directory -Filter "$pasta-*" -ErrorAction SilentlyContinue | Sort-Object Name -Descending | Select-Object -Skip 1) }
+foreach ($pasta in $feitos) { $velhos += @(Get-ChildItem -LiteralPath $Para -Directory -Filter "$pasta.anterior-*" | Sort-Object Name -Descending | Select-Object -Skip 1) }
 if ($velhos.Count -eq 0) { Write-Host 'limpeza: N/A - nada a limpar'; exit 0 }
 $bytes = 0
 foreach ($v in $velhos) {

@@ -121,7 +121,7 @@ function Afastar([string]$nome) {
 
 # Versões guardadas além da mais nova e atualizadores baixados vão embora.
 function Limpeza {
-    $velhos = @(Get-ChildItem -LiteralPath (Join-Path $Norlatia 'versoes') -Directory -Filter 'servidor-loja-*' -ErrorAction SilentlyContinue | Sort-Object Name -Descending | Select-Object -Skip 1)
+    $velhos = @(Get-ChildItem -LiteralPath $Norlatia -Directory -Filter 'servidor-loja.anterior-*' | Sort-Object Name -Descending | Select-Object -Skip 1)
     $pastaTemp = if ($Temporarias) { $Temporarias } else { [IO.Path]::GetTempPath() }
     $velhos += @(Get-ChildItem -LiteralPath $pastaTemp -File -Filter 'NORLATIA-*.exe' -ErrorAction SilentlyContinue)
     if ($velhos.Count -eq 0) { Write-Host 'limpeza: N/A - nada a limpar'; return }
@@ -169,7 +169,7 @@ switch ($Acao) {
         if (Test-Path -LiteralPath $Config) { CopiarDados $Backup } else { Write-Host '  nao ha loja configurada: nada a copiar' }
         Write-Host '2/5 parando o servidor da loja'
         Parar
-        $guarda = Join-Path $Norlatia "versoes/servidor-loja-$Carimbo"
+        $guarda = "$Destino.anterior-$Carimbo"
         Write-Host "3/5 guardando a versao instalada em $guarda"
         New-Item -ItemType Directory -Force $guarda | Out-Null
         Copy-Item -Path (Join-Path $Destino '*') $guarda -Recurse -Force
