@@ -3,8 +3,8 @@
 // `--console --setup <config/store-node.json>` serves on 127.0.0.1 at the config's
 // listen.adminPort and listen.pairingPort until its standard input closes. On the pairing port a
 // program asks to be paired (POST /pareamento) and then asks how its request stands
-// (GET /pareamento/<id>?segredo=...). Requests are files <data>/pareamento/<id>.json, which the
-// command line (cli.js pareamentos / aprovar) lists and approves.
+// (GET /pareamento/<id>?segredo=...). Requests are files <data>\dados\pareamento\<id>.json,
+// which the command line (cli.js pareamentos / aprovar) lists and approves.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,7 +28,7 @@ static class NorlatiaServidor {
         string config = Path.GetFullPath(args[i + 1]);
         Dictionary<string, object> listen = (Dictionary<string, object>)((Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(config)))["listen"];
         // The data folder is the one above config\.
-        pedidos = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(config)), "pareamento");
+        pedidos = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(config)), "dados", "pareamento");
         portaPareamento = (int)listen["pairingPort"];
         HttpListener h = new HttpListener();
         h.Prefixes.Add("http://127.0.0.1:" + listen["adminPort"] + "/");

@@ -1,8 +1,8 @@
 // Stand-in for the store server's command line (servidor/dist/cli.js in the product's package),
 // run by the package's node.exe. Only the commands the installer calls. The store lives in files
-// under its data folder: config/store-node.json (the config), usuarios.json, computadores.json
-// and pareamento/<id>.json (the pairing requests that NorlatiaServidor.exe takes and `aprovar`
-// approves). licenca-ativar-caixas stands in for the licence server: it always refuses.
+// under its data folder: config/store-node.json (the config), dados/usuarios.json,
+// dados/computadores.json and dados/pareamento/<id>.json (the pairing requests that
+// NorlatiaServidor.exe takes and `aprovar` approves). licenca-ativar-caixas stands in for the licence server: it always refuses.
 'use strict';
 const fs = require('fs'), path = require('path'), crypto = require('crypto');
 
@@ -28,7 +28,7 @@ const comando = pos.shift();
 // The data folder holds config/store-node.json.
 const dados = comando === 'configurar' ? pos[1] : opc.config && path.dirname(path.dirname(opc.config));
 if (!dados) falha('uso: cli.js configurar <loja.json> <dados> | <comando> ... --config <store-node.json>');
-const config = path.join(dados, 'config', 'store-node.json');
+const config = path.join(dados, 'config', 'store-node.json'), banco = path.join(dados, 'dados');
 if (comando !== 'configurar' && !fs.existsSync(config)) falha('a loja não está configurada (' + config + ')');
 
 if (comando === 'configurar') {
@@ -40,9 +40,9 @@ if (comando === 'configurar') {
   if (l[2] && l[2] !== l[3]) falha('os dois PINs do proprietário não conferem');
   const { proprietario, ...resto } = loja;
   gravar(config, { ...resto, listen: { adminPort: 8443, pairingPort: 8444 }, configuradaEm: new Date().toISOString() });
-  gravar(path.join(dados, 'usuarios.json'), [{ acesso: proprietario.acesso, nome: proprietario.nome, perfil: 'proprietario', senha: hash(l[0]), pin: l[2] ? hash(l[2]) : null }]);
-  gravar(path.join(dados, 'computadores.json'), []);
-  fs.rmSync(path.join(dados, 'pareamento'), { recursive: true, force: true });
+  gravar(path.join(banco, 'usuarios.json'), [{ acesso: proprietario.acesso, nome: proprietario.nome, perfil: 'proprietario', senha: hash(l[0]), pin: l[2] ? hash(l[2]) : null }]);
+  gravar(path.join(banco, 'computadores.json'), []);
+  fs.rmSync(path.join(banco, 'pareamento'), { recursive: true, force: true });
   console.log('Loja "' + loja.organizacao.nome + '" configurada com ' + loja.cnpjs.length + ' CNPJ(s); proprietário ' + proprietario.acesso + '.');
   console.log('Configuração em ' + config);
 } else if (comando === 'usuario-criar') {
@@ -51,9 +51,9 @@ if (comando === 'configurar') {
   // hash) in servidor/dono-do-sistema.json beside dist/.
   const dono = ler(path.join(__dirname, '..', 'dono-do-sistema.json'), null);
   if (opc['senha-mestre'] === 'sim' && !dono) console.log('atenção: sem servidor/dono-do-sistema.json; o usuário fica sem senha até uma atualização que a traga.');
-  const usuarios = ler(path.join(dados, 'usuarios.json'), []).filter(u => u.acesso !== opc.acesso);
+  const usuarios = ler(path.join(banco, 'usuarios.json'), []).filter(u => u.acesso !== opc.acesso);
   usuarios.push({ acesso: opc.acesso, nome: opc.nome, perfil: opc.perfil, senha: opc['senha-mestre'] === 'sim' && dono ? dono.senhaMestre : null });
-  gravar(path.join(dados, 'usuarios.json'), usuarios);
+  gravar(path.join(banco, 'usuarios.json'), usuarios);
   console.log('Usuário ' + opc.acesso + ' (' + opc.perfil + ') gravado.');
 } else if (comando === 'licenca-ativar-caixas') {
   // The licence server's stand-in: no contract for any CNPJ, so no seat and no extra seat.
@@ -63,7 +63,7 @@ if (comando === 'configurar') {
   console.log('licença não ativada: nenhum contrato para os CNPJs desta loja (SEM_CONTRATO)' + (opc['vaga-extra'] === 'sim' ? '; sem contrato não há vaga extra.' : '.'));
   process.exit(3);
 } else if (comando === 'pareamentos' || comando === 'aprovar') {
-  const pasta = path.join(dados, 'pareamento');
+  const pasta = path.join(banco, 'pareamento');
   const pedidos = (fs.existsSync(pasta) ? fs.readdirSync(pasta) : []).filter(f => f.endsWith('.json'))
     .map(f => ler(path.join(pasta, f))).filter(p => p.estado === 'pendente' && new Date(p.expira) > new Date());
   if (comando === 'pareamentos') {
@@ -74,10 +74,10 @@ if (comando === 'configurar') {
     if (!p) falha('não há pedido de pareamento esperando com o id ' + pos[0] + ' (já aprovado ou expirado?)');
     if (p.codigo !== pos[1]) falha('o código ' + pos[1] + ' não é o do pedido ' + p.id);
     if (!opc.nome) falha('informe --nome "<nome do computador na loja>"');
-    const computadores = ler(path.join(dados, 'computadores.json'), []);
+    const computadores = ler(path.join(banco, 'computadores.json'), []);
     const computador = { id: 'comp-' + String(computadores.length + 1).padStart(3, '0'), nome: opc.nome, tipo: p.tipo, computador: p.computador, aprovadoEm: new Date().toISOString() };
     computadores.push(computador);
-    gravar(path.join(dados, 'computadores.json'), computadores);
+    gravar(path.join(banco, 'computadores.json'), computadores);
     // NorlatiaServidor.exe hands the credentials to the program that asked.
     gravar(path.join(pasta, p.id + '.json'), { ...p, estado: 'aprovado', nome: opc.nome, computadorId: computador.id, token: crypto.randomBytes(24).toString('hex') });
     console.log('Computador aprovado: ' + opc.nome + ' (' + computador.id + ', ' + p.tipo + ', "' + p.computador + '").');
