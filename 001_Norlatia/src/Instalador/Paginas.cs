@@ -64,8 +64,10 @@ namespace Norlatia.Instalador
                 c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
                 g.DrawImage(b, o.X, o.Y);
             }
-            for (int i = c.Controls.Count - 1; i >= 0; i--)
-                if (c.Controls[i].Visible) Desenhar(c.Controls[i], g, new Point(o.X + c.Controls[i].Left, o.Y + c.Controls[i].Top));
+            // Com os implícitos do Mono, fora de Controls: os itens e o cabeçalho de uma ListView.
+            Control[] filhos = (Control[])typeof(Control.ControlCollection).GetMethod("GetAllControls", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(c.Controls, null);
+            for (int i = filhos.Length - 1; i >= 0; i--)
+                if (filhos[i].Visible) Desenhar(filhos[i], g, new Point(o.X + filhos[i].Left, o.Y + filhos[i].Top));
         }
 
         // Rótulo com o campo embaixo, para os formulários ficarem certos sem contas à mão.
