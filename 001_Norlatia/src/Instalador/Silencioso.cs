@@ -193,6 +193,7 @@ namespace Norlatia.Instalador {
                 // Completo: o quadro dos CNPJs e a caixa de consulta de um deles
                 a.Escolha = "completo";
                 r.Modelo = Modelo.Completo;
+                r.Pdv = true;
                 r.Retaguarda = true;
                 a.Mostrar(new PaginaCnpjs(a));
                 tirar(a, "02-cnpjs");
