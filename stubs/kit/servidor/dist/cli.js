@@ -60,7 +60,8 @@ if (comando === 'configurar') {
   if (opc['vaga-extra'] === 'sim') fs.readFileSync(0, 'utf8'); // the master password, one line
   const cnpjs = ler(config).cnpjs.map(c => c.cnpj).join(', ');
   console.log('Consultando o contrato dos CNPJs ' + cnpjs + ' no servidor de licenças...');
-  console.log('licença não ativada: nenhum contrato para os CNPJs desta loja (SEM_CONTRATO)' + (opc['vaga-extra'] === 'sim' ? '; sem contrato não há vaga extra.' : '.'));
+  // The installer shows the last line inside parentheses: no final period.
+  console.log('licença não ativada: nenhum contrato para os CNPJs desta loja (SEM_CONTRATO)' + (opc['vaga-extra'] === 'sim' ? '; sem contrato não há vaga extra' : ''));
   process.exit(3);
 } else if (comando === 'pareamentos' || comando === 'aprovar') {
   const pasta = path.join(banco, 'pareamento');
