@@ -91,7 +91,7 @@ function Mostrar($i, [bool]$achados) {
     }
     Diga "ACHADO versoes $($i.Versoes)"
     Diga "ACHADO atalhos $($i.Atalhos.Count)"
-    Diga "ACHADO itens $($i.Outros.Count + $i.Desinstaladores.Count)"
+    Diga "ACHADO itens $($i.Outros.Count)"
     Diga "ACHADO desinstaladores $($i.Desinstaladores.Count)"
     if ($i.Dados) { Diga "ACHADO dados $($i.Dados.Arquivos) $($i.Dados.Bytes) $DadosRaiz" }
     foreach ($p in $i.Pareamentos) { Diga "ACHADO pareamento $($p.Caminho)" }
