@@ -51,7 +51,7 @@ function Procurar {
         $i.Abertos = @(Get-Process | Where-Object { $_.Path -and $_.Path.StartsWith($Norlatia, 'OrdinalIgnoreCase') -and $_.ProcessName -ne $SERVICO } | ForEach-Object { $_.ProcessName } | Sort-Object -Unique)
     }
     $programas = Junta $Norlatia 'programas'
-    $i.Outros = @(foreach ($f in (Filhos $Norlatia) + (Filhos $programas)) {
+    $i.Outros = @(foreach ($f in @(Filhos $Norlatia) + @(Filhos $programas)) {
         if ($f.FullName -eq $programas -or $DESINSTALADORES -contains $f.Name) { continue }
         Item $(if ($NOMES[$f.Name]) { $NOMES[$f.Name] } else { $f.Name }) $f.FullName
     })
