@@ -45,15 +45,19 @@ namespace Norlatia.Suporte
 
         private static void Tirar(Form f, string pasta, string nome)
         {
-            // Mostrada fora da tela e fora da barra de tarefas; DrawToBitmap desenha mesmo assim.
+            // A foto vem da tela: o DrawToBitmap do Mono desenha só o fundo da janela, sem os
+            // controles dela. Por isso a janela vai para o canto de cima, à vista, por cima de tudo.
             f.StartPosition = FormStartPosition.Manual;
             f.ShowInTaskbar = false;
-            f.Location = new Point(-4000, -4000);
+            f.TopMost = true;
+            f.Location = new Point(0, 0);
             f.Show();
+            f.Refresh();
             Application.DoEvents();
             using (Bitmap bmp = new Bitmap(f.Width, f.Height))
             {
-                f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                using (Graphics g = Graphics.FromImage(bmp))
+                    g.CopyFromScreen(f.Location, Point.Empty, f.Size);
                 bmp.Save(Path.Combine(pasta, nome + ".png"), ImageFormat.Png);
             }
             f.Close();
