@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Norlatia.Testes
 {
     /// <summary>Runs the built programs under Mono, as the README's start commands do.</summary>
