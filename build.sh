@@ -6,6 +6,7 @@ cd "$(dirname "$0")"
 mkdir -p build/ImprimirRaw
 gcc -shared -fPIC -O2 -Wall -o build/ImprimirRaw/libwinspool.drv.so stubs/spooler/winspool.c
 dotnet build -nologo -v q 003_NorlatiaImprimirRaw/ImprimirRaw/ImprimirRaw.csproj
+dotnet build -nologo -v q 002_NorlatiaSuporte/Suporte/Suporte.csproj
 
 # The installer's package: stubs/kit plus the built programs, zipped (entry names are the kit's
 # relative paths) and embedded in NORLATIA-Instalador.exe; the updater is the same package plus
