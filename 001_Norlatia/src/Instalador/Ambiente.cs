@@ -92,7 +92,7 @@ namespace Norlatia.Instalador {
             a.Temporaria = Path.Combine(a.Simular ? Path.Combine(raiz, "Temp") : Path.GetTempPath(), "NORLATIA-" + Guid.NewGuid().ToString("N") + ".tmp");
             Directory.CreateDirectory(a.Temporaria);
             a.Atualizador = a.DoKit("ATUALIZADOR.txt") != null;
-            string nuvem = (op.Nuvem ?? a.DoKit("NUVEM.txt") ?? "").Trim().Split('\n')[0].Trim();
+            string nuvem = ((string.IsNullOrWhiteSpace(op.Nuvem) ? null : op.Nuvem) ?? a.DoKit("NUVEM.txt") ?? "").Trim().Split('\n')[0].Trim();
             a.NuvemUrl = nuvem.Length > 0 ? nuvem : null;
             if (op.CnpjApi != null) a.CnpjApi = op.CnpjApi;
             a.Reabrir = op.Reabrir;
