@@ -21,8 +21,25 @@ mcs -nologo -out:build/kit/node/node.exe stubs/programas/Node.cs
 mcs -nologo -r:System.Web.Extensions -out:build/kit/servico/NorlatiaServidor.exe stubs/programas/NorlatiaServidor.cs
 mcs -nologo -r:System.Web.Extensions -out:"build/kit/programas/NORLATIA PDV-win32-x64/NORLATIA PDV.exe" stubs/programas/ProgramaNorlatia.cs
 mcs -nologo -r:System.Web.Extensions -out:"build/kit/programas/NORLATIA Retaguarda-win32-x64/NORLATIA Retaguarda.exe" stubs/programas/ProgramaNorlatia.cs
-# suporte-remoto/ (002): NORLATIA-Suporte.exe, the RustDesk stand-in, RustDesk2.modelo.toml and
-# suporte.json with the SHA-256 of each file go into build/kit/suporte-remoto here.
+# suporte-remoto/ (002): NORLATIA-Suporte.exe, the RustDesk stand-in (stubs/rustdesk, under the
+# file name suporte.json gives), RustDesk2.modelo.toml (from stubs/kit) and suporte.json with the
+# SHA-256 of each file, read by the tool (Configuracao) and by the installer (GuardarSuporte).
+s=build/kit/suporte-remoto
+cp build/Suporte/NORLATIA-Suporte.exe $s/
+mcs -nologo -out:$s/rustdesk.exe stubs/rustdesk/RustDesk.cs
+sha() { sha256sum "$s/$1" | cut -d' ' -f1; }
+cat > $s/suporte.json <<FIM
+{
+  "versao": "1.0.0",
+  "servidor": { "host": "127.0.0.1", "chave": "HtcRVZRelhNBIF+tUIWVKx+5fh4RWdRibHNiNCAww0A=" },
+  "sessao": { "limite_sessao_min": 60, "aviso_antes_min": 5, "espera_aceite_min": 10 },
+  "rustdesk": { "versao": "1.3.9-substituto", "arquivo": "rustdesk.exe", "sha256": "$(sha rustdesk.exe)",
+    "assinante": "sem assinatura (substituto)", "assinante_impressao": "0000000000000000000000000000000000000000" },
+  "contato": { "texto": "WhatsApp (00) 90000-0000" },
+  "arquivos": { "NORLATIA-Suporte.exe": "$(sha NORLATIA-Suporte.exe)", "rustdesk.exe": "$(sha rustdesk.exe)",
+    "RustDesk2.modelo.toml": "$(sha RustDesk2.modelo.toml)" }
+}
+FIM
 cp -r build/kit build/kit-atualizador
 cp stubs/atualizador/ATUALIZADOR.txt stubs/atualizador/NOVIDADES.txt build/kit-atualizador/
 (cd build/kit && zip -qrXD ../kit.zip .)
