@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Norlatia.Suporte;
+using Xunit;
+
+namespace Norlatia.Testes
+{
+    // S3: a ligação do suporte com o servidor da loja (stubs/servidor-loja, HTTPS em 127.0.0.1).
+    public class LigacaoTestes : IDisposable
+    {
+        readonly string pasta = Programas.Temporaria();
+        Process servidor;
+        string endereco, sha;
+
+        static int PortaLivre()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int p = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return p;
+        }
+
+        void Subir()
+        {
+            int porta = PortaLivre();
+            var psi = new ProcessStartInfo("node", "\"" + Path.Combine(Programas.Raiz, "stubs", "servidor-loja", "servidor-loja.js") + "\" " + porta + " \"" + pasta + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true };
+            servidor = Process.Start(psi);
+            for (string l; (l = servidor.StandardOutput.ReadLine()) != null && !l.StartsWith("ouvindo");)
+                if (l.StartsWith("sha256 ")) sha = l.Substring(7);
+            endereco = "127.0.0.1:" + porta;
+        }
+
+        public void Dispose()
+        {
+            if (servidor != null) { servidor.Kill(); servidor.Dispose(); }
+        }
+
+        [Fact]
+        public void RegrasDoServidorEDoBilhete()
+        {
+            string s = new string('a', 64);
+            Assert.Null(ServidorDaLoja.Criar(null, s));
+            Assert.Equal("https://loja.local:8443", ServidorDaLoja.Criar("loja.local:8443", s).Base);
+            foreach (string[] ruim in new[] { new[] { "loja.local:8443", null }, new[] { "loja.local", "AB" }, new[] { "https://loja.local", s },
+                new[] { "loja.local:porta", s }, new[] { "-loja", s } })
+                Assert.Throws<FalhaDoSuporte>(() => ServidorDaLoja.Criar(ruim[0], ruim[1]));
+            Assert.Matches(ServidorDaLoja.BILHETE, "Ab_-" + new string('9', 12));
+            foreach (string b in new[] { new string('a', 15), new string('a', 129), "abcdefghijklmnop!" })
+                Assert.DoesNotMatch(ServidorDaLoja.BILHETE, b);
+            Assert.DoesNotMatch(ServidorDaLoja.UUID, "7A3A951A-87FE-46C4-829E-FE1DD5872648");
+
+            string f = Path.Combine(pasta, "servidor-da-loja.json");
+            Assert.Null(ServidorDaLoja.DoArquivoLocal(f));
+            File.WriteAllText(f, "{\"servidor\": \"127.0.0.1:8443\", \"sha256\": \"" + new string('A', 64) + "\"}");
+            Assert.Equal(s, ServidorDaLoja.DoArquivoLocal(f).Sha256);
+            File.WriteAllText(f, "{\"servidor\": \"127.0.0.1:8443\", \"sha256\": \"AB\"}");
+            Assert.Throws<FalhaDoSuporte>(() => ServidorDaLoja.DoArquivoLocal(f));
+        }
+
+        // O certificado que não confere, o bilhete que o servidor não deu e o servidor calado
+        // deixam a ligação inativa com o motivo; o bom abre o chamado, traz a central e leva os eventos.
+        [Fact]
+        public void ChamadoNoServidorDaLoja()
+        {
+            Subir();
+            File.WriteAllText(Path.Combine(pasta, "bilhetes.txt"), "bilhete-da-loja-0001\n");
+            Func<string, string, LigacaoDoChamado> abrir = (s, b) =>
+            {
+                var l = new LigacaoDoChamado(ServidorDaLoja.Criar(endereco, s), b, false);
+                l.Abrir("pdv", "CAIXA", "nota", "CAIXA-01", 3000);
+                return l;
+            };
+            LigacaoDoChamado r = abrir(new string('0', 64), "bilhete-da-loja-0001");
+            Assert.False(r.Ativa);
+            Assert.Equal("certificado_recusado", r.MotivoLocal);
+            Assert.Equal("servidor_recusou_403", abrir(sha, "bilhete-nao-dado-0002").MotivoLocal);
+
+            LigacaoDoChamado lig = abrir(sha, "bilhete-da-loja-0001");
+            Assert.True(lig.Ativa);
+            Assert.Matches(ServidorDaLoja.UUID, lig.Chamado.Id);
+            Assert.Equal("LJ-0001", lig.Chamado.NumeroLocal);
+            File.WriteAllText(Path.Combine(pasta, "central.json"), "{\"numero_hub\": \"H-42\", \"tecnico\": \"Ana\", \"desistiu\": true}");
+            var pronto = new ManualResetEvent(false);
+            lig.Perguntar(() => pronto.Set());
+            Assert.True(pronto.WaitOne(15000));
+            Assert.Equal("H-42", lig.Chamado.Numero);
+            Assert.Equal("Ana", lig.Chamado.Tecnico);
+            Assert.True(lig.Chamado.Desistiu);
+            lig.Evento("CODE_READY", "123456789", null);
+            lig.Evento("ENDED", null, "fim");
+            lig.Esperar(10000);
+            string chamado = File.ReadAllText(Path.Combine(pasta, "chamados", lig.Chamado.Id + ".json"));
+            Assert.Matches("CODE_READY[^}]*123456789[^}]*}[^}]*ENDED[^}]*123456789", chamado);
+            Assert.True(lig.Ativa);
+
+            servidor.Kill();
+            servidor.WaitForExit();
+            servidor.Dispose();
+            servidor = null;
+            r = abrir(sha, "bilhete-da-loja-0001");
+            Assert.Equal("sem_resposta", r.MotivoLocal);
+            Assert.True(r.Tentativas > 1);
+        }
+    }
+}
