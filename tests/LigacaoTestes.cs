@@ -64,48 +64,53 @@ namespace Norlatia.Testes
         }
 
         // O certificado que não confere, o bilhete que o servidor não deu e o servidor calado
-        // deixam a ligação inativa com o motivo; o bom abre o chamado, traz a central e leva os eventos.
+        // deixam a ligação inativa, com o motivo.
         [Fact]
-        public void ChamadoNoServidorDaLoja()
+        public void LigacaoRecusadaFicaInativaComOMotivo()
         {
             Subir();
             File.WriteAllText(Path.Combine(pasta, "bilhetes.txt"), "bilhete-da-loja-0001\n");
             Func<string, string, LigacaoDoChamado> abrir = (s, b) =>
             {
                 var l = new LigacaoDoChamado(ServidorDaLoja.Criar(endereco, s), b, false);
-                l.Abrir("pdv", "CAIXA", "nota", "CAIXA-01", 3000);
+                Assert.False(l.Abrir("pdv", "CAIXA", "nota", "CAIXA-01", 3000));
+                Assert.False(l.Ativa);
                 return l;
             };
-            LigacaoDoChamado r = abrir(new string('0', 64), "bilhete-da-loja-0001");
-            Assert.False(r.Ativa);
-            Assert.Equal("certificado_recusado", r.MotivoLocal);
+            Assert.Equal("certificado_recusado", abrir(new string('0', 64), "bilhete-da-loja-0001").MotivoLocal);
             Assert.Equal("servidor_recusou_403", abrir(sha, "bilhete-nao-dado-0002").MotivoLocal);
-
-            LigacaoDoChamado lig = abrir(sha, "bilhete-da-loja-0001");
-            Assert.True(lig.Ativa);
-            Assert.Matches(ServidorDaLoja.UUID, lig.Chamado.Id);
-            Assert.Equal("LJ-0001", lig.Chamado.NumeroLocal);
-            File.WriteAllText(Path.Combine(pasta, "central.json"), "{\"numero_hub\": \"H-42\", \"tecnico\": \"Ana\", \"desistiu\": true}");
-            var pronto = new ManualResetEvent(false);
-            lig.Perguntar(() => pronto.Set());
-            Assert.True(pronto.WaitOne(15000));
-            Assert.Equal("H-42", lig.Chamado.Numero);
-            Assert.Equal("Ana", lig.Chamado.Tecnico);
-            Assert.True(lig.Chamado.Desistiu);
-            lig.Evento("CODE_READY", "123456789", null);
-            lig.Evento("ENDED", null, "fim");
-            lig.Esperar(10000);
-            string chamado = File.ReadAllText(Path.Combine(pasta, "chamados", lig.Chamado.Id + ".json"));
-            Assert.Matches("CODE_READY[^}]*123456789[^}]*}[^}]*ENDED[^}]*123456789", chamado);
-            Assert.True(lig.Ativa);
-
             servidor.Kill();
             servidor.WaitForExit();
             servidor.Dispose();
             servidor = null;
-            r = abrir(sha, "bilhete-da-loja-0001");
+            LigacaoDoChamado r = abrir(sha, "bilhete-da-loja-0001");
             Assert.Equal("sem_resposta", r.MotivoLocal);
             Assert.True(r.Tentativas > 1);
+        }
+
+        // S3, /abertura: o chamado abre no servidor da loja, a faixa mostra o técnico e o número
+        // da central, CODE_READY, ACCEPTED e ENDED chegam com o ID do RustDesk, o registro diz "servidor".
+        [Fact]
+        public async System.Threading.Tasks.Task SessaoPeloServidorDaLoja()
+        {
+            Subir();
+            string raiz = Path.Combine(pasta, "raiz");
+            Directory.CreateDirectory(raiz);
+            File.WriteAllText(Path.Combine(pasta, "bilhetes.txt"), "bilhete-da-loja-0001\n");
+            File.WriteAllText(Path.Combine(pasta, "central.json"), "{\"numero_hub\": \"H-42\", \"tecnico\": \"Ana Souza\"}");
+            var rodando = System.Threading.Tasks.Task.Run(() => Programas.Rodar(Path.Combine(Programas.Build, "Suporte", "NORLATIA-Suporte.exe"),
+                "/chamar /automatico /semassinatura /simular:\"" + raiz + "\" /componente:\"" + Path.Combine(Programas.Build, "kit", "suporte-remoto")
+                + "\" /servidor:" + endereco + " /servidor-sha256:" + sha + " /abertura:bilhete-da-loja-0001", null));
+            for (int i = 0; i < 120 && !File.Exists(Path.Combine(raiz, "espera.txt")); i++) Thread.Sleep(500);
+            File.WriteAllText(Path.Combine(raiz, "rustdesk-comandos.txt"), "pedido\naceitar\nesperar 3\nfechar bye\n");
+            Assert.Equal(0, (await rodando).Codigo);
+
+            Assert.Contains("Ana Souza · chamado nº H-42", File.ReadAllText(Path.Combine(raiz, "faixa.txt")));
+            string chamado = File.ReadAllText(Directory.GetFiles(Path.Combine(pasta, "chamados"))[0]);
+            string id = File.ReadAllText(Path.Combine(raiz, "Usuario", "Roaming", "RustDesk", "config", "RustDesk.toml")).Split('\'')[1];
+            Assert.Matches("CODE_READY[^}]*" + id + "[^}]*}[^}]*ACCEPTED[^}]*" + id + "[^}]*}[^}]*ENDED[^}]*" + id, chamado);
+            string registro = File.ReadAllText(Directory.GetFiles(Path.Combine(raiz, "Usuario", "Local", "Norlatia", "suporte", "registro"))[0]);
+            Assert.Matches("\"evento\":\"fim\".*\"modo\":\"servidor\".*\"chamado_servidor\":\"LJ-0001\",\"chamado_hub\":\"H-42\"", registro);
         }
     }
 }
