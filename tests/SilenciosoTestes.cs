@@ -175,7 +175,7 @@ namespace Norlatia.Testes
             using (Process programa = Iniciar(Programa(r, Pdv), "--norlatia-pareamento-local --norlatia-pareamento-porta=8444", caixa))
             {
                 pedido = programa.StandardOutput.ReadLine();
-                programa.Kill();
+                try { programa.Kill(); } catch (InvalidOperationException) { } // it may have ended already
                 servidor.StandardInput.Close();
                 servidor.WaitForExit();
             }
