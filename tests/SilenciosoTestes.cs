@@ -172,7 +172,7 @@ namespace Norlatia.Testes
             // A PDV on another computer asks the store server to pair, then the server is switched off.
             string pedido;
             using (Process servidor = Iniciar(Path.Combine(Norlatia(r), "servidor-loja", "servico", "NorlatiaServidor.exe"), "--console --setup \"" + Config(r) + "\"", null))
-            using (Process programa = Iniciar(Programa(r, Pdv), "--norlatia-pareamento-local --norlatia-pareamento-porta=8444", caixa))
+            using (Process programa = servidor.StandardOutput.ReadLine() == null ? null : Iniciar(Programa(r, Pdv), "--norlatia-pareamento-local --norlatia-pareamento-porta=8444", caixa))
             {
                 pedido = programa.StandardOutput.ReadLine();
                 try { programa.Kill(); } catch (InvalidOperationException) { } // it may have ended already
