@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Norlatia.Testes
 {
-    // D3: o desinstalador no console (/simular /semtela) com o norlatia-desinstalar.ps1 de verdade.
+    // O desinstalador no console (/simular /semtela) com o script substituto stubs/kit/servico/norlatia-desinstalar.ps1.
     public class DesinstalarTestes
     {
         readonly string raiz = Programas.Temporaria();
@@ -12,7 +12,7 @@ namespace Norlatia.Testes
 
         const string Banco = "ProgramData/Norlatia/servidor/banco/loja.db";
 
-        // O que o instalador deixa na raiz da simulação (PLANO §5).
+        // Uma loja na raiz da simulação: servidor, PDV com atalho, dados e o pareamento do PDV deste usuário.
         void Instalado()
         {
             foreach (string f in new[] { "Program Files/NORLATIA/servidor-loja/servidor/dist/cli.js",
@@ -35,20 +35,6 @@ namespace Norlatia.Testes
             File.Copy(Path.Combine(Programas.Raiz, "stubs", "kit", "servico", "norlatia-desinstalar.ps1"),
                 Path.Combine(pasta, "servico", "norlatia-desinstalar.ps1"));
             return Programas.Rodar(exe, "/simular:" + raiz + " /semtela" + extra, null, Path.Combine(Programas.Raiz, "stubs", "sistema"));
-        }
-
-        [Fact]
-        public void MantendoOsDadosSaiSoOPrograma()
-        {
-            Instalado();
-            var s = Desinstalar("");
-            Assert.Equal(0, s.Codigo);
-            Assert.Contains("FIM sucesso", s.Texto);
-            Assert.Contains("PASSO 3/6 Pulado", s.Texto);
-            Assert.False(Directory.Exists(Em("Program Files/NORLATIA")));
-            Assert.False(File.Exists(Em("Area de Trabalho/NORLATIA PDV.lnk")));
-            Assert.True(File.Exists(Em(Banco)));
-            Assert.True(Directory.Exists(Em("Usuario/Roaming/NORLATIA PDV/norlatia-computador")));
         }
 
         [Fact]
@@ -82,6 +68,7 @@ namespace Norlatia.Testes
             Assert.Equal(1, s.Codigo);
             Assert.Contains("ERRO A cópia de segurança dos dados falhou.", s.Texto);
             Assert.Contains("NADA_APAGADO sim", s.Texto);
+            Assert.Contains("PASSO 7/7 NaoFeito", s.Texto);
             Assert.True(File.Exists(Em(Banco)));
             Assert.True(File.Exists(Em("Program Files/NORLATIA/programas/NORLATIA PDV-win32-x64/NORLATIA PDV.exe")));
             Assert.True(File.Exists(Em("Area de Trabalho/NORLATIA PDV.lnk")));

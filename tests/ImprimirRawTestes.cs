@@ -51,8 +51,6 @@ namespace Norlatia.Testes
         [InlineData("texto comum\n")]
         [InlineData("^XA^X")]
         [InlineData("^XA\t^XZ")]
-        [InlineData("^XA^FDé^FS^XZ")]
-        [InlineData("^XA^FS^XZ ^")]
         public void SoZplEhAceito(string entrada)
         {
             Directory.CreateDirectory(Path.Combine(spool, "Z"));

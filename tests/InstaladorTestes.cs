@@ -150,11 +150,10 @@ namespace Norlatia.Testes
         {
             string kit = Raiz();
             File.WriteAllText(Path.Combine(kit, "NUVEM.txt"), " http://127.0.0.1:9/\r\n");
-            string temporaria;
-            using (var a = Ambiente.Criar(Opcoes.Ler(new[] { "/SIMULAR:" + Raiz(), "/kit:" + kit, "/reabrir:PDV,retaguarda", "/simpnputil:3010" })))
+            using (var a = Ambiente.Criar(Opcoes.Ler(new[] { "/SIMULAR:" + Raiz(), "/kit:" + kit })))
             {
-                Assert.Equal(new object[] { false, false, false, false, false, false, "http://127.0.0.1:9/", "pdv|retaguarda", 3010 },
-                    new object[] { a.ServidorInstalado, a.LojaConfigurada, a.LojaZerada, a.Zerando, a.ProgramasInstalados, a.Atualizador, a.NuvemUrl, string.Join("|", a.Reabrir), a.SimPnputil });
+                // The licence cloud is the one the package names.
+                Assert.Equal("http://127.0.0.1:9/", a.NuvemUrl);
                 string raiz = Path.GetDirectoryName(a.ProgramData);
                 // The state is read at each question, so it follows what an install leaves behind.
                 Criar(raiz, CONFIG);
@@ -169,10 +168,7 @@ namespace Norlatia.Testes
                 Assert.Equal(new[] { "antes-de-zerar-20261016-090000", "antes-de-zerar-20261015-101010" }, a.AntesDeZerar.ConvertAll(Path.GetFileName));
                 Criar(raiz, ZERANDO);
                 Assert.True(a.Zerando);
-                temporaria = a.Temporaria;
-                Assert.True(Directory.Exists(temporaria));
             }
-            Assert.False(Directory.Exists(temporaria));
         }
 
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Norlatia.Testes
 {
-    // S3: a ligação do suporte com o servidor da loja (stubs/servidor-loja, HTTPS em 127.0.0.1).
+    // A ligação do suporte com o servidor da loja (stubs/servidor-loja, HTTPS em 127.0.0.1).
     public class LigacaoTestes : IDisposable
     {
         readonly string pasta = Programas.Temporaria();
@@ -88,7 +88,7 @@ namespace Norlatia.Testes
             Assert.True(r.Tentativas > 1);
         }
 
-        // S3, /abertura: o chamado abre no servidor da loja, a faixa mostra o técnico e o número
+        // /abertura: o chamado abre no servidor da loja, a faixa mostra o técnico e o número
         // da central, CODE_READY, ACCEPTED e ENDED chegam com o ID do RustDesk, o registro diz "servidor".
         [Fact]
         public async System.Threading.Tasks.Task SessaoPeloServidorDaLoja()

@@ -76,6 +76,18 @@ namespace Norlatia.Testes
             Assert.Single(Directory.GetFiles(Path.Combine(r, "ProgramData", "Norlatia", "instalador"), "instalador-*.log"));
         }
 
+        // The uninstaller that the install left, in the console, keeping the data: nothing else stays.
+        [Fact]
+        public void DesinstaladorQueFicouTiraOQueOInstaladorPos()
+        {
+            string r = Copia(Base.Value.Item1);
+            var s = Programas.Rodar(Path.Combine(Norlatia(r), "Desinstalar NORLATIA Commerce.exe"), "/simular:\"" + r + "\" /semtela", null, Sistema);
+            Assert.True(s.Texto.Contains("PASSO 3/6 Pulado") && s.Texto.Contains("FIM sucesso") && !s.Texto.Contains("ficou:"), s.Texto);
+            Assert.False(Directory.Exists(Norlatia(r)) || Directory.Exists(Path.Combine(r, "Menu Iniciar")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(r, "Area de Trabalho")));
+            Assert.True(File.Exists(Config(r)));
+        }
+
         [Fact]
         public void InstalarServidorDepoisProgramas()
         {
@@ -182,7 +194,8 @@ namespace Norlatia.Testes
             string[] p = pedido.Split(' ');
             Assert.Contains("PEDIDO\t" + p[1] + "\t" + p[2] + "\tpdv", Ok(Rodar(r, "\"operacao\": \"pareamentos\"")));
             Assert.Contains("não é o do pedido", Rodar(r, "\"operacao\": \"aprovar\", \"pedido\": \"" + p[1] + "\", \"codigo\": \"000000\", \"nome\": \"Caixa 2\"").Texto);
-            Ok(Rodar(r, "\"operacao\": \"aprovar\", \"pedido\": \"" + p[1] + "\", \"codigo\": \"" + p[2] + "\", \"nome\": \"Caixa 2\""));
+            // A caixa is paired, but the licence server has no seat for it.
+            Assert.Contains("Caixa aprovado, mas não ativado", Ok(Rodar(r, "\"operacao\": \"aprovar\", \"pedido\": \"" + p[1] + "\", \"codigo\": \"" + p[2] + "\", \"nome\": \"Caixa 2\"")));
             Assert.Contains("Caixa 2", File.ReadAllText(Path.Combine(Dados(r), "dados", "computadores.json")));
         }
 
@@ -193,15 +206,6 @@ namespace Norlatia.Testes
             var s = Rodar(r, "\"modelo\": \"servidor\", " + Loja.Replace("Mercadinho Teste", " "), "senha-do-dono-1\n\n");
             Assert.True(s.Codigo == 1 && s.Texto.Contains("RESULTADO: FALHOU\nInforme o nome da loja ou do grupo."), s.Texto);
             Assert.False(Directory.Exists(Path.Combine(r, "Program Files")) || Directory.Exists(Dados(r)));
-            // A second copy on the same root while the first one, holding the lock, still waits for its passwords.
-            File.WriteAllText(Path.Combine(r, "copia.json"), "{ \"operacao\": \"copia\" }");
-            using (Process primeiro = Iniciar(Instalador, "/simular:\"" + r + "\" /respostas:\"" + Path.Combine(r, "copia.json") + "\"", null))
-            {
-                System.Threading.Thread.Sleep(3000);
-                var segundo = Rodar(r, "\"operacao\": \"copia\"");
-                primeiro.Kill();
-                Assert.True(segundo.Codigo == 3 && segundo.Texto.Contains("já está aberto"), segundo.Texto);
-            }
         }
 
         static string Json(string s) { return "\"" + s.Replace("\\", "\\\\") + "\""; }

@@ -27,7 +27,7 @@ namespace Norlatia.Testes
             return Configuracao.Ler(f);
         }
 
-        // S5: uma foto de cada janela.
+        // /capturas: uma foto de cada janela.
         [Fact]
         public void CapturasGravamCadaJanela()
         {
@@ -36,7 +36,7 @@ namespace Norlatia.Testes
             Assert.Equal(8, Directory.GetFiles(pasta, "0*.png").Length);
         }
 
-        // S4: o atalho sem servidor; "aviso-voltar" fecha sem chamar, e a escolha fica no registro.
+        // /manutencao: o atalho sem servidor; "aviso-voltar" fecha sem chamar, e a escolha fica no registro.
         [Fact]
         public void AtalhoSemServidorVoltaERegistra()
         {

@@ -57,6 +57,7 @@ namespace Norlatia.Desinstalador
                     case "desinstaladores": i.Desinstaladores = int.Parse(v); break;
                     case "pareamento": i.Pareamentos.Add(v); break;
                     case "backup": i.PastaBackup = v; break;
+                    case "norlatia": i.Norlatia = v; break;
                     case "dados":
                         // <arquivos> <bytes> <pasta>: a pasta pode ter espaços, fica por último.
                         string[] d = v.Split(new[] { ' ' }, 3);

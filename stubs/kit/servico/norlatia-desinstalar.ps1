@@ -1,6 +1,6 @@
 # Stand-in for the package's uninstall script, servico\norlatia-desinstalar.ps1, that
 # NORLATIA-Desinstalador.exe runs (MotorDesinstalador, Simulacao.Argumentos).
-#   -SoProcurar: lists what the installer left, as the ACHADO lines of CONTRATOS.md plus lines
+#   -SoProcurar: lists what the installer left, as "ACHADO <key> <value>" lines (what Inventario.Ler reads) plus lines
 #     for a person; exit 0.
 #   -Confirmado [-Progresso] -Carimbo c [-ApagarDados -PastaBackup p -Pareamento f]: the steps in
 #     Roteiro.Montar's order (fechar, parar, copia, servico, firewall, pareamento only when
@@ -96,6 +96,7 @@ function Mostrar($i, [bool]$achados) {
     if ($i.Dados) { Diga "ACHADO dados $($i.Dados.Arquivos) $($i.Dados.Bytes) $DadosRaiz" }
     foreach ($p in $i.Pareamentos) { Diga "ACHADO pareamento $($p.Caminho)" }
     Diga "ACHADO backup $PastaBackup"
+    Diga "ACHADO norlatia $Norlatia"
 }
 
 $inv = Procurar

@@ -12,7 +12,7 @@ if ($Instalar) {
     Copy-Item -LiteralPath $PSCommandPath (Join-Path $Norlatia 'norlatia-manutencao.ps1') -Force
     $bat = Join-Path $Norlatia 'NORLATIA-Manutencao.bat'
     Set-Content -LiteralPath $bat "@echo off`r`npowershell.exe -NoProfile -ExecutionPolicy Bypass -File `"%~dp0norlatia-manutencao.ps1`" %*`r`n" -Encoding ascii
-    foreach ($lnk in (Join-Path $Atalhos 'NORLATIA Manutencao.lnk'), (Join-Path $MenuIniciar 'NORLATIA/NORLATIA Manutencao.lnk')) {
+    foreach ($lnk in (Join-Path $Atalhos 'NORLATIA Manutencao.lnk'), (Join-Path $MenuIniciar 'NORLATIA Manutencao.lnk')) {
         New-Item -ItemType Directory -Force (Split-Path $lnk) | Out-Null
         # Fora do Windows não há WScript.Shell: o atalho é um arquivo de texto com o alvo.
         if ($PSVersionTable.PSEdition -eq 'Core' -and -not $IsWindows) { Set-Content -LiteralPath $lnk $bat; continue }

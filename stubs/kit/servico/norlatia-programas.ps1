@@ -1,7 +1,8 @@
 # Stand-in for the product's program script (servico\norlatia-programas.ps1 of the package): puts
-# the PDV and the Retaguarda from the package into the programs folder, with their shortcuts, and
-# keeps the version it replaces (Motor.Programas). With -Simular a shortcut is a small text file
-# holding its target. Why it stops goes out as "PAROU: <why>" before exit code 1.
+# the PDV and the Retaguarda from the package into the programs folder, with their shortcuts and
+# the package's VERSAO.txt, and keeps the version it replaces (Motor.Programas). With -Simular a
+# shortcut is a small text file holding its target. Why it stops goes out as "PAROU: <why>"
+# before exit code 1.
 param(
     [string]$Kit, [string]$Para, [string]$Atalhos, [string]$MenuIniciar, [string]$Programas,
     [switch]$Atualizador, [string]$Dados, [switch]$Simular, [string]$Temporarias)
@@ -44,10 +45,12 @@ foreach ($q in $Programas.Split(',')) {
     }
     $exe = Join-Path $alvo "$nome.exe"
     Atalho (Join-Path $Atalhos "$nome.lnk") $exe
-    Atalho (Join-Path $MenuIniciar "NORLATIA/$nome.lnk") $exe
+    Atalho (Join-Path $MenuIniciar "$nome.lnk") $exe
     Write-Host "$nome em $alvo ($trocados arquivos copiados, $iguais reaproveitados), com atalho na area de trabalho e no menu Iniciar"
     $feitos += $pasta
 }
+
+if (Test-Path -LiteralPath (Join-Path $Kit 'VERSAO.txt')) { Copy-Item -LiteralPath (Join-Path $Kit 'VERSAO.txt') $Para -Force }
 
 # Versões guardadas além da mais nova de cada programa vão embora.
 $velhos = @()

@@ -2,7 +2,7 @@
 // run by the package's node.exe. Only the commands the installer calls. The store lives in files
 // under its data folder: config/store-node.json (the config), dados/usuarios.json,
 // dados/computadores.json and dados/pareamento/<id>.json (the pairing requests that
-// NorlatiaServidor.exe takes and `aprovar` approves). licenca-ativar-caixas stands in for the licence server: it always refuses.
+// NorlatiaServidor.exe takes and `aprovar` approves). licenca-ativar-caixas, and `aprovar` of a pdv, ask the licence server's stand-in: it always refuses.
 'use strict';
 const fs = require('fs'), path = require('path'), crypto = require('crypto');
 
@@ -31,6 +31,13 @@ if (!dados) falha('uso: cli.js configurar <loja.json> <dados> | <comando> ... --
 const config = path.join(dados, 'config', 'store-node.json'), banco = path.join(dados, 'dados');
 if (comando !== 'configurar' && !fs.existsSync(config)) falha('a loja não está configurada (' + config + ')');
 
+// The licence server's stand-in: no contract for any CNPJ, so no seat and no extra seat.
+function semContrato() {
+  const cnpjs = ler(config).cnpjs.map(c => c.cnpj).join(', ');
+  console.log('Consultando o contrato dos CNPJs ' + cnpjs + ' no servidor de licenças...');
+  return 'nenhum contrato para os CNPJs desta loja (SEM_CONTRATO)';
+}
+
 if (comando === 'configurar') {
   const loja = ler(pos[0]);
   if (!loja) falha('arquivo da loja não encontrado: ' + pos[0]);
@@ -56,12 +63,9 @@ if (comando === 'configurar') {
   gravar(path.join(banco, 'usuarios.json'), usuarios);
   console.log('Usuário ' + opc.acesso + ' (' + opc.perfil + ') gravado.');
 } else if (comando === 'licenca-ativar-caixas') {
-  // The licence server's stand-in: no contract for any CNPJ, so no seat and no extra seat.
   if (opc['vaga-extra'] === 'sim') fs.readFileSync(0, 'utf8'); // the master password, one line
-  const cnpjs = ler(config).cnpjs.map(c => c.cnpj).join(', ');
-  console.log('Consultando o contrato dos CNPJs ' + cnpjs + ' no servidor de licenças...');
   // The installer shows the last line inside parentheses: no final period.
-  console.log('licença não ativada: nenhum contrato para os CNPJs desta loja (SEM_CONTRATO)' + (opc['vaga-extra'] === 'sim' ? '; sem contrato não há vaga extra' : ''));
+  console.log('licença não ativada: ' + semContrato() + (opc['vaga-extra'] === 'sim' ? '; sem contrato não há vaga extra' : ''));
   process.exit(3);
 } else if (comando === 'pareamentos' || comando === 'aprovar') {
   const pasta = path.join(banco, 'pareamento');
@@ -75,12 +79,15 @@ if (comando === 'configurar') {
     if (!p) falha('não há pedido de pareamento esperando com o id ' + pos[0] + ' (já aprovado ou expirado?)');
     if (p.codigo !== pos[1]) falha('o código ' + pos[1] + ' não é o do pedido ' + p.id);
     if (!opc.nome) falha('informe --nome "<nome do computador na loja>"');
+    // A caixa takes a seat of the contract; without one it is paired but not activated.
+    const licenca = p.tipo === 'pdv' ? 'não ativado: ' + semContrato() : undefined;
     const computadores = ler(path.join(banco, 'computadores.json'), []);
-    const computador = { id: 'comp-' + String(computadores.length + 1).padStart(3, '0'), nome: opc.nome, tipo: p.tipo, computador: p.computador, aprovadoEm: new Date().toISOString() };
+    const computador = { id: 'comp-' + String(computadores.length + 1).padStart(3, '0'), nome: opc.nome, tipo: p.tipo, computador: p.computador, aprovadoEm: new Date().toISOString(), licenca };
     computadores.push(computador);
     gravar(path.join(banco, 'computadores.json'), computadores);
     // NorlatiaServidor.exe hands the credentials to the program that asked.
     gravar(path.join(pasta, p.id + '.json'), { ...p, estado: 'aprovado', nome: opc.nome, computadorId: computador.id, token: crypto.randomBytes(24).toString('hex') });
     console.log('Computador aprovado: ' + opc.nome + ' (' + computador.id + ', ' + p.tipo + ', "' + p.computador + '").');
+    if (licenca) console.log('Caixa aprovado, mas ' + licenca + '; ative quando houver contrato.');
   }
 } else falha('comando desconhecido: ' + comando);
