@@ -51,5 +51,16 @@ namespace Norlatia.Testes
                 return new Saida { Codigo = p.ExitCode, Texto = texto.Result, Erro = erro.Result };
             }
         }
+
+        /// <summary>xdotool on the tests' display: the keys a person presses, into the window that has the focus.</summary>
+        public static string Xdotool(string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                var texto = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("xdotool " + args); }
+                return texto.Result;
+            }
+        }
     }
 }

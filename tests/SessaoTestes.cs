@@ -115,13 +115,15 @@ namespace Norlatia.Testes
             Assert.Equal(sessoes[0]["sessao"], sessoes[1]["renovacao_de"]);
             Assert.Equal("0001", sessoes[1]["chamado"]);
 
-            string[] motivos = { "limite", "sem_aceite", "cancelado", "rustdesk_fechado" };
+            // The last: the window closed (Esc, as its X) while the code is still being prepared.
+            string[] motivos = { "limite", "sem_aceite", "cancelado", "rustdesk_fechado", "cancelado" };
             for (int i = 0; i < motivos.Length; i++)
             {
                 rodando = i == 0 ? Abrir(Componente(5, 1), "/escala:120") : i == 1 ? Abrir(Componente(espera: 1), "/escala:60") : Abrir(Componente());
                 if (i == 0) RustDesk("pedido\naceitar\n");
                 if (i == 3) RustDesk("sair\n");
                 if (i == 2) { Esperar("codigo_gerado", 4); Loja("cancelar"); }
+                if (i == 4) { Ate(() => File.ReadAllText(Toml) != "do cliente\n", "as travas"); Programas.Xdotool("key Escape"); }
                 var fim = Esperar("fim", 3 + i);
                 Assert.Equal(motivos[i], fim["motivo_fim"]);
                 Assert.Equal((i + 2).ToString("0000"), fim["chamado"]);

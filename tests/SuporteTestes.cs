@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Norlatia.Suporte;
 using Xunit;
 
@@ -48,6 +51,25 @@ namespace Norlatia.Testes
             string linha = File.ReadAllText(Directory.GetFiles(Path.Combine(pasta, "Usuario", "Local", "Norlatia", "suporte", "registro"))[0]);
             Assert.Contains("\"escolha\":\"voltou\"", linha);
             Assert.Contains("\"motivo_local\":\"sem_servidor_configurado\"", linha);
+        }
+
+        // /chamar: the frame of the field that has the focus is green, the others grey, as Tab moves it.
+        [Fact]
+        public async Task QuadroDoCampoSegueOFoco()
+        {
+            File.WriteAllText(Path.Combine(pasta, "suporte.json"), Json());
+            var rodando = Task.Run(() => Programas.Rodar(Exe, "/chamar /simular:" + pasta + " /componente:" + pasta, null));
+            // Quem has the focus when the form opens; two Tabs take it through Tipo to Motivo.
+            string g = Programas.Xdotool("search --sync --onlyvisible --name \"Chamar suporte\" sleep 2 key Tab sleep 0.5 key Tab sleep 1 getwindowgeometry --shell");
+            using (var foto = new Bitmap(700, 389))
+            {
+                using (Graphics tela = Graphics.FromImage(foto))
+                    tela.CopyFromScreen(int.Parse(Regex.Match(g, @"X=(\d+)").Groups[1].Value), int.Parse(Regex.Match(g, @"Y=(\d+)").Groups[1].Value), 0, 0, foto.Size);
+                Assert.Equal(Estilo.Borda.ToArgb(), foto.GetPixel(180, 213).ToArgb());    // the top of Quem's frame
+                Assert.Equal(Estilo.Verde3.ToArgb(), foto.GetPixel(180, 281).ToArgb());   // and of Motivo's
+            }
+            Programas.Xdotool("key Escape");
+            Assert.Equal(0, (await rodando).Codigo);
         }
 
         [Fact]

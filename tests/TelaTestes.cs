@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Norlatia.Testes
@@ -91,16 +92,20 @@ namespace Norlatia.Testes
         }
 
         [Fact]
-        public void CnpjInvalidoELicencaRecusada()
+        public async Task CnpjInvalidoELicencaRecusada()
         {
             string r = Programas.Temporaria();
+            // Enter in the CNPJ box consults the registry (not Guardar, the dialog's accept button).
+            var enter = Task.Run(() => Programas.Xdotool("search --sync --onlyvisible --name \"^Empresa \\(CNPJ\\)$\" sleep 1 key Return"));
             var t = s.Tela(r, "[{'marcar':'opcao-completo'},{'clicar':'Avançar >'},{'esperar':'Empresas (CNPJ) desta loja'},{'clicar':'Adicionar…'},{'janela':'Empresa (CNPJ)'},"
+                + "{'texto':'CNPJ','valor':'11222333000181'},{'preenchido':'Bairro','segundos':10},"
                 // Guardar refuses a CNPJ whose check digits are wrong, and the dialog stays.
                 + "{'texto':'CNPJ','valor':'11.222.333/0001-82'},{'clicar':'Guardar'},{'janela':'Confira os dados'},{'clicar':''},{'janela':'Empresa (CNPJ)'},{'clicar':'Cancelar'},"
                 // A PDV install can't pass the licence page: the cloud has no contract for the CNPJ.
                 + Empresa + "{'clicar':'Avançar >'},{'janela':'Confira'},{'clicar':''},{'esperar':'Licença da YANDÉ'},{'esperar':'A loja e este servidor','segundos':3}]");
+            await enter;
             Assert.Equal(1, t.Codigo);
-            Assert.Equal("FALHOU no passo 27 ({\"esperar\":\"A loja e este servidor\",\"segundos\":3}): não aconteceu em 3 s. Tela: Licença da YANDÉ\r\n", t.Texto);
+            Assert.Equal("FALHOU no passo 29 ({\"esperar\":\"A loja e este servidor\",\"segundos\":3}): não aconteceu em 3 s. Tela: Licença da YANDÉ\r\n", t.Texto);
             Assert.False(Directory.Exists(Dados(r)));
         }
 

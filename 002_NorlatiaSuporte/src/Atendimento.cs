@@ -63,6 +63,8 @@ namespace Norlatia.Suporte
         private string fimDetalhe;
         private bool terminou;
         private bool renovar;
+        private bool preparando;                // Preparar corre no outro thread até o Preparado
+        private bool fechouNoPreparo;           // a loja fechou a janela do código nesse meio-tempo
         private int semProcesso;
         /// <summary>
         /// Written on the thread-pool thread in Preparar and read on the UI thread by Alerta and
@@ -139,6 +141,9 @@ namespace Norlatia.Suporte
             janela.Cancelar.Clicou += delegate { janela.Close(); };
             janela.PediuFechar += delegate
             {
+                // While Preparar still runs, the window only hides; Preparado then brings down what
+                // was started and closes it.
+                if (preparando) { fechouNoPreparo = true; janela.Hide(); return; }
                 // o Form do código mora no mesmo processo; fechar pelo X é desistência.
                 if (!terminou && chamado != null && relogioDaSessao != null) Terminar("cancelado",
                     "a loja fechou a janela do código");
@@ -320,6 +325,7 @@ namespace Norlatia.Suporte
 
             // The start point is set 2 s in the past and handed to the log follower.
             DateTimeOffset inicio = DateTimeOffset.Now.AddSeconds(-2);
+            preparando = true;
             // Preparar runs off the UI thread because it sleeps and waits on RustDesk. Every
             // exception is turned into a message and handed back to the UI thread through
             // Preparado.
@@ -459,6 +465,7 @@ namespace Norlatia.Suporte
 
         private void Preparado(string erro)
         {
+            preparando = false;
             // The job and travas may or may not exist, depending on where Preparar failed.
             if (erro != null)
             {
@@ -466,6 +473,8 @@ namespace Norlatia.Suporte
                 if (job != null) { fimMotivo = "erro"; fimDetalhe = erro; Derrubar(); }
                 // A senha e a configuração voltam como estavam.
                 try { Travas.Restaurar(travas); } catch { }
+                // The shop closed the window meanwhile: there is nobody to show the error to.
+                if (fechouNoPreparo) { janela.Close(); return; }
                 janela.MostrarErro(erro);
                 // Automatic mode closes the error window by itself after 1.5 s.
                 if (op.Automatico)
@@ -477,6 +486,8 @@ namespace Norlatia.Suporte
                 return;
             }
 
+            // Closed while it was being prepared: a cancel, as by the X once the code shows.
+            if (fechouNoPreparo) { Terminar("cancelado", "a loja fechou a janela do código"); return; }
             janela.CancelarChamado.Enabled = true;
             string codigo = codigoRustDesk != null ? IdDoRustDesk.Formatar(codigoRustDesk) : "veja no RustDesk";
             string alerta = Alerta();
@@ -532,7 +543,8 @@ namespace Norlatia.Suporte
                             Registrar(motivo == "sem_hub" ? "chamado_sem_hub" : "chamado_local",
                                       "motivo_local", motivo == "sem_hub" ? "sem_numero_do_hub_em_60s" : ctx.MotivoAtual);
                     }
-                    catch (FalhaDoSuporte) { }
+                    // Registrar has brought the session down: the hub and the shop still hear of the end.
+                    catch (FalhaDoSuporte) { if (terminou) { AvisarFim("erro", fimDetalhe); MostrarFim(); } }
                 }
             }
             return aviso;
@@ -681,7 +693,9 @@ namespace Norlatia.Suporte
             }
             catch (FalhaDoSuporte e)
             {
-                if (terminou) return;
+                // A log that did not write: Registrar has brought the session down already, and
+                // the hub and the shop still hear of the end.
+                if (terminou) { AvisarFim("erro", fimDetalhe); MostrarFim(); return; }
                 // Unlike the other ends, this path does not go through Terminar, so it sets
                 // fimMotivo and calls Derrubar and MostrarFim itself.
                 AvisarFim("erro", e.Message);    // aviso ANTES do fechamento: a trava precisa cair

@@ -35,6 +35,10 @@ namespace Norlatia.Suporte
                 BackColor = Color.White,
                 TabStop = !soLeitura
             };
+            // The frame's colour is chosen from Caixa.Focused in OnPaint, so a repaint is needed
+            // each time the focus comes or goes.
+            Caixa.GotFocus += (s, e) => Invalidate();
+            Caixa.LostFocus += (s, e) => Invalidate();
             Controls.Add(Caixa);
         }
 

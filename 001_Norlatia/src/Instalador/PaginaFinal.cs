@@ -103,6 +103,9 @@ namespace Norlatia.Instalador
             numero.Text = Util.FormatarCnpj(c.Numero);
             consultar = Ui.Botao(this, "Consultar", 192, 28, 96);
             consultar.Click += delegate { Consultar(); };
+            // Enter in the number box is Consultar: marked as the box's own key, it never reaches
+            // the form's accept button (Guardar).
+            numero.PreviewKeyDown += delegate(object s, PreviewKeyDownEventArgs e) { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
             numero.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Consultar(); } };
 
             Ui.Rotulo(this, "Regime tributário (como na Receita)", 300, 10, 246, 18);
