@@ -59,8 +59,7 @@ namespace Norlatia.Instalador
             Panel rodape = new Panel { Dock = DockStyle.Bottom, Height = 52 };
             Controls.Add(rodape);
             rodape.Controls.Add(new Label { Left = 0, Top = 0, Width = 760, Height = 1, BackColor = SystemColors.ControlDark });
-            Label versao = new Label { Left = 20, Top = 18, Width = 330, Height = 18, Font = Ui.Pequena, ForeColor = Ui.Cinza, Text = Programa.Versao(amb) };
-            rodape.Controls.Add(versao);
+            rodape.Controls.Add(new Label { Left = 20, Top = 18, Width = 330, Height = 18, Font = Ui.Pequena, ForeColor = Ui.Cinza, Text = Programa.Versao(amb) });
             voltar = Ui.Botao(rodape, "< Voltar", 430, 12, 100);
             avancar = Ui.Botao(rodape, "Avançar >", 536, 12, 100);
             cancelar = Ui.Botao(rodape, "Cancelar", 648, 12, 92);

@@ -527,9 +527,8 @@ namespace Norlatia.Instalador
 
             senha = Ui.Linha(this, "Senha de recuperação (mínimo 12 caracteres)", 8, 62, 270, true);
             senha2 = Ui.Linha(this, "Repita a senha", 290, 62, 270, true);
-            Label av = Ui.Rotulo(this, "A senha é só do proprietário e não fica guardada em lugar nenhum. Sem ela "
-                + "o arquivo não abre, e não há como recuperá-la.", 8, 122, 690, 36);
-            av.ForeColor = Ui.Laranja;
+            Ui.Rotulo(this, "A senha é só do proprietário e não fica guardada em lugar nenhum. Sem ela "
+                + "o arquivo não abre, e não há como recuperá-la.", 8, 122, 690, 36).ForeColor = Ui.Laranja;
             Ui.Nota(this, "Guarde a senha num lugar e o pendrive em outro, os dois fora do servidor. Basta fazer "
                 + "uma vez; a cópia de segurança avisa se esta cópia ficar velha.", 8, 160, 690, 36);
         }

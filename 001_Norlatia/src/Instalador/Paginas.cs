@@ -194,7 +194,7 @@ namespace Norlatia.Instalador
             else if (amb.Zerando)
             {
                 // Um zerar interrompido ainda não terminou: não dá para mexer na loja.
-                var espera = Ui.Nota(this, "O servidor da loja está terminando um zerar que foi interrompido (servidor\\zerar\\ZERANDO.json). Aguarde alguns minutos ou ligue o serviço do Windows \"NORLATIA - servidor da loja\"; quando o zerar terminar, abra o instalador de novo. Nada foi alterado.", 8, 4, 690, 60);
+                var espera = Ui.Nota(this, Motor.ZERANDO, 8, 4, 690, 60);
                 espera.ForeColor = Ui.Laranja; espera.Font = Ui.Fonte;
             }
             else if (amb.LojaZerada)
@@ -313,7 +313,7 @@ namespace Norlatia.Instalador
             {
                 if (A.Amb.Atualizador) return "Este computador não tem o YANDÉ Commerce instalado: use o instalador completo (NORLATIA-Instalador.exe).";
                 if (A.Amb.Zerando)
-                    return "O servidor da loja está terminando um zerar que foi interrompido (servidor\\zerar\\ZERANDO.json). Aguarde alguns minutos ou ligue o serviço do Windows \"NORLATIA - servidor da loja\"; quando o zerar terminar, abra o instalador de novo. Nada foi alterado.";
+                    return Motor.ZERANDO;
                 return "Escolha uma opção.";
             }
             A.Escolha = chave;
@@ -330,10 +330,10 @@ namespace Norlatia.Instalador
             // sem ele, servidor dedicado. Voltar e recuperar não mexem nos programas.
             if (chave.StartsWith("zerado-"))
             {
-                bool temPdv = A.Amb.TemPrograma("NORLATIA PDV-win32-x64");
+                bool temPdv = A.Amb.TemPrograma(Motor.PASTA_PDV);
                 r.Modelo = chave == "zerado-configurar" && temPdv ? Modelo.Completo : Modelo.Servidor;
                 r.Pdv = chave == "zerado-configurar" && temPdv;
-                r.Retaguarda = chave == "zerado-configurar" && A.Amb.TemPrograma("NORLATIA Retaguarda-win32-x64");
+                r.Retaguarda = chave == "zerado-configurar" && A.Amb.TemPrograma(Motor.PASTA_RETAGUARDA);
             }
             // Only "programas" depends purely on the checkboxes, so it alone can end up with
             // nothing to install.
@@ -573,7 +573,7 @@ namespace Norlatia.Instalador
         readonly TextBox rede;
         readonly ComboBox ip;
         readonly CheckBox avancado;
-        readonly List<Control> rede_ = new List<Control>();
+        readonly List<Control> blocoAvancado = new List<Control>();
 
         public PaginaLoja(Assistente a) : base(a)
         {
@@ -587,16 +587,16 @@ namespace Norlatia.Instalador
             // computador, e a configuração de rede começa escondida quando já há um IP.
             avancado = new CheckBox { Name = "avancado", Text = "Mostrar a configuração de rede (avançado)", Left = 8, Top = 122, Width = 420, Height = 22, Font = Ui.Fonte };
             Controls.Add(avancado);
-            rede_.Add(Ui.Rotulo(this, "IP fixo deste computador na rede da loja", 8, 152, 420, 18));
+            blocoAvancado.Add(Ui.Rotulo(this, "IP fixo deste computador na rede da loja", 8, 152, 420, 18));
             ip = new ComboBox { Name = "ip", Left = 8, Top = 171, Width = 220, Font = Ui.Fonte, DropDownStyle = ComboBoxStyle.DropDown };
             Controls.Add(ip);
-            rede_.Add(ip);
+            blocoAvancado.Add(ip);
             foreach (var i in (a.Captura ? new List<string> { "192.168.0.10" } : Util.IpsDesteComputador()))
                 ip.Items.Add(i);
             // Order: an IP already typed, then the first address found, then empty. An empty IP
             // opens the advanced block.
             ip.Text = a.R.IpDoServidor.Length > 0 ? a.R.IpDoServidor : (ip.Items.Count > 0 ? (string)ip.Items[0] : "");
-            rede_.Add(Ui.Nota(this, "O IP e o nome deste computador entram no certificado de segurança: os caixas procuram o servidor por eles. Reserve este IP no roteador (IP fixo); se ele mudar depois, os caixas deixam de conectar e a instalação precisa ser refeita.", 8, 198, 690, 34));
+            blocoAvancado.Add(Ui.Nota(this, "O IP e o nome deste computador entram no certificado de segurança: os caixas procuram o servidor por eles. Reserve este IP no roteador (IP fixo); se ele mudar depois, os caixas deixam de conectar e a instalação precisa ser refeita.", 8, 198, 690, 34));
 
             rede = Ui.Linha(this, "Nome deste computador na rede (opcional)", 8, 238, 220, false);
             // An earlier value wins. Otherwise the machine name is lower-cased, or the fixed
@@ -604,14 +604,14 @@ namespace Norlatia.Instalador
             rede.Text = a.R.NomeNaRede.Length > 0 ? a.R.NomeNaRede : (a.Captura ? "servidor-loja" : Environment.MachineName.ToLowerInvariant());
             // Tudo do nome na rede para baixo também entra no bloco avançado.
             foreach (Control c in Controls)
-                if (c.Top >= 238 && c != avancado) rede_.Add(c);
+                if (c.Top >= 238 && c != avancado) blocoAvancado.Add(c);
             // The advanced block starts open only when no IP could be prefilled, so the user can
             // see the empty field that Validar will reject.
             avancado.Checked = ip.Text.Length == 0;
-            avancado.CheckedChanged += (s, e) => { foreach (Control c in rede_) c.Visible = avancado.Checked; };
+            avancado.CheckedChanged += (s, e) => { foreach (Control c in blocoAvancado) c.Visible = avancado.Checked; };
             // The handler is attached after Checked is set, so it never ran for the initial value.
             // This loop applies the starting visibility by hand.
-            foreach (Control c in rede_) c.Visible = avancado.Checked;
+            foreach (Control c in blocoAvancado) c.Visible = avancado.Checked;
         }
 
         public override string Validar()

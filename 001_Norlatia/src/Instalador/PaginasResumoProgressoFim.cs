@@ -67,8 +67,8 @@ namespace Norlatia.Instalador
                     l.Add("• Servidor da loja: os dados são copiados antes, a versão atual fica guardada e a nova é instalada.");
                     l.Add("  Os caixas ficam sem servidor por alguns minutos. Faça com a loja fechada ou sem venda em andamento.");
                 }
-                if (Amb.TemPrograma("NORLATIA PDV-win32-x64")) l.Add("• NORLATIA PDV deste computador (feche o PDV antes).");
-                if (Amb.TemPrograma("NORLATIA Retaguarda-win32-x64")) l.Add("• NORLATIA Retaguarda deste computador (feche a Retaguarda antes).");
+                if (Amb.TemPrograma(Motor.PASTA_PDV)) l.Add("• NORLATIA PDV deste computador (feche o PDV antes).");
+                if (Amb.TemPrograma(Motor.PASTA_RETAGUARDA)) l.Add("• NORLATIA Retaguarda deste computador (feche a Retaguarda antes).");
                 l.Add("");
                 l.Add("O pareamento e as configurações continuam valendo.");
                 string n = Programa.TextoDasNovidades(Amb);
@@ -120,7 +120,7 @@ namespace Norlatia.Instalador
                 else if (R.TemServidor)
                 {
                     l.Add("Loja: " + R.NomeDaLoja + " — " + R.NomeDaUnidade);
-                    // NomeNaRede and DonoPin (117) are read with .Length, so both must be
+                    // NomeNaRede and DonoPin are read with .Length, so both must be
                     // non-null, empty when unset.
                     l.Add("Servidor: IP " + R.IpDoServidor + (R.NomeNaRede.Length > 0 ? ", nome na rede " + R.NomeNaRede : ""));
                     foreach (Cnpj c in R.Cnpjs)
