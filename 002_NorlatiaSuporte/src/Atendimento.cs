@@ -361,12 +361,12 @@ namespace Norlatia.Suporte
             string original = op.RustDesk != null ? op.RustDesk : Path.Combine(lug.Componente, cfg.RustDeskArquivo);
             // Skipping the signature check is allowed only when both SemAssinatura and Simular are
             // set.
-            Conferencia c = Conferencia.Conferir(original, cfg, op.SemAssinatura && op.Simular != null);
-            if (!c.Ok)
+            Conferencia conferencia = Conferencia.Conferir(original, cfg, op.SemAssinatura && op.Simular != null);
+            if (!conferencia.Ok)
             {
                 // Nunca abrir uma cópia com qualquer problema já confirmado.
-                Registrar("conferencia_falhou", "problema", c.Problema, "sha256", c.Sha256, "assinatura", c.Assinatura);
-                throw new FalhaDoSuporte(c.Problema + " Por segurança, ele não foi aberto. Avise a YANDÉ.");
+                Registrar("conferencia_falhou", "problema", conferencia.Problema, "sha256", conferencia.Sha256, "assinatura", conferencia.Assinatura);
+                throw new FalhaDoSuporte(conferencia.Problema + " Por segurança, ele não foi aberto. Avise a YANDÉ.");
             }
             if (OutroRustDeskAberto())
                 throw new FalhaDoSuporte("Já há um RustDesk aberto neste computador. Feche-o (perto do relógio do Windows: botão direito no ícone › Sair) e tente de novo.");
@@ -431,7 +431,7 @@ namespace Norlatia.Suporte
             relogioDaSessao = new RelogioDaSessao(relogio.Agora(), cfg.LimiteSessaoMin,
                                                   cfg.AvisoAntesMin, cfg.EsperaAceiteMin);
             Registrar("codigo_gerado",
-                "sha256", c.Sha256, "assinatura", c.Assinatura, "assinante", c.Assinante,
+                "sha256", conferencia.Sha256, "assinatura", conferencia.Assinatura, "assinante", conferencia.Assinante,
                 "travas", travas.Arquivo, "copia_das_travas", travas.Copia);
 
             // --- o CÓDIGO, no relatório oficial da sessão -------------------
@@ -454,8 +454,7 @@ namespace Norlatia.Suporte
                         // start, even one whose module cannot be read. With Simular set, only
                         // copies running from that folder count and unreadable ones are skipped.
                         if (op.Simular == null) return true;   // qualquer RustDesk aberto serve de barreira
-                        string f = p.MainModule.FileName;
-                        if (f.StartsWith(op.Simular, StringComparison.OrdinalIgnoreCase)) return true;
+                        if (p.MainModule.FileName.StartsWith(op.Simular, StringComparison.OrdinalIgnoreCase)) return true;
                     }
                     catch { if (op.Simular == null) return true; }
                 }
@@ -505,16 +504,16 @@ namespace Norlatia.Suporte
         {
             // No alert until Preparar has decided between server and local.
             if (!decidido || cfg == null) return null;
-            string aviso = null, motivo = null;
+            string textoDoAlerta = null, motivoDoAlerta = null;
             if (!NoServidor)
             {
-                aviso = AvisoSemTecnico.NaTelaDoCodigo(cfg.Contato, false);
-                motivo = "local:" + ctx.MotivoAtual;
+                textoDoAlerta = AvisoSemTecnico.NaTelaDoCodigo(cfg.Contato, false);
+                motivoDoAlerta = "local:" + ctx.MotivoAtual;
             }
             else if (lig.Chamado.Desistiu)
             {
-                aviso = AvisoSemTecnico.NaTelaDoCodigo(cfg.Contato, false);
-                motivo = "desistiu";
+                textoDoAlerta = AvisoSemTecnico.NaTelaDoCodigo(cfg.Contato, false);
+                motivoDoAlerta = "desistiu";
             }
             else if (lig.Chamado.Numero == null && ctx.AbertoNoServidorEm.HasValue)
             {
@@ -523,31 +522,31 @@ namespace Norlatia.Suporte
                 double esperadoS = (DateTime.UtcNow - ctx.AbertoNoServidorEm.Value).TotalSeconds * op.Escala;
                 if (esperadoS >= 60)
                 {
-                    aviso = AvisoSemTecnico.NaTelaDoCodigo(cfg.Contato, true);
-                    motivo = "sem_hub";
+                    textoDoAlerta = AvisoSemTecnico.NaTelaDoCodigo(cfg.Contato, true);
+                    motivoDoAlerta = "sem_hub";
                 }
             }
             // Registra CADA motivo uma vez.
-            if (motivo != null && motivo != alertaRegistrado)
+            if (motivoDoAlerta != null && motivoDoAlerta != alertaRegistrado)
             {
                 // o motivo que já valia na abertura está no relatório do chamado_aberto; registrar de novo seria repetir
-                bool jaNoRelatorio = alertaRegistrado == null && localNaAbertura && motivo.StartsWith("local:");
-                alertaRegistrado = motivo;
+                bool jaNoRelatorio = alertaRegistrado == null && localNaAbertura && motivoDoAlerta.StartsWith("local:");
+                alertaRegistrado = motivoDoAlerta;
                 if (!jaNoRelatorio)
                 {
                     try
                     {
-                        if (motivo == "desistiu")
+                        if (motivoDoAlerta == "desistiu")
                             Registrar("chamado_desistiu", "motivo_local", "o_servidor_da_loja_desistiu_de_mandar_a_nuvem");
                         else
-                            Registrar(motivo == "sem_hub" ? "chamado_sem_hub" : "chamado_local",
-                                      "motivo_local", motivo == "sem_hub" ? "sem_numero_do_hub_em_60s" : ctx.MotivoAtual);
+                            Registrar(motivoDoAlerta == "sem_hub" ? "chamado_sem_hub" : "chamado_local",
+                                      "motivo_local", motivoDoAlerta == "sem_hub" ? "sem_numero_do_hub_em_60s" : ctx.MotivoAtual);
                     }
                     // Registrar has brought the session down: the hub and the shop still hear of the end.
                     catch (FalhaDoSuporte) { if (terminou) { AvisarFim("erro", fimDetalhe); MostrarFim(); } }
                 }
             }
-            return aviso;
+            return textoDoAlerta;
         }
 
         private string TextoDeEspera()

@@ -87,7 +87,6 @@ namespace Norlatia.Suporte
             }
 
             Size ap = Encerrar.Natural();
-            ap.Width = ap.Width;
             // Right-aligned with a 16-pixel margin, vertically centred at its natural size.
             Encerrar.SetBounds(Width - 16 - ap.Width, (Height - ap.Height) / 2, ap.Width, ap.Height);
             // The rounded backdrop in OnPaint follows restam's bounds, which move with the
@@ -519,7 +518,7 @@ namespace Norlatia.Suporte
             // "Local\" limits the mutex to the current logon session. A simulation gets its own
             // name from a hash of its lowercased folder, so it does not collide with a real
             // instance.
-            Mutex para = new Mutex(true, "Local\\NORLATIA-Suporte" + (op.Simular != null ? "-teste-" + Math.Abs(op.Simular.ToLowerInvariant().GetHashCode()) : ""), out criada);
+            Mutex instanciaUnica = new Mutex(true, "Local\\NORLATIA-Suporte" + (op.Simular != null ? "-teste-" + Math.Abs(op.Simular.ToLowerInvariant().GetHashCode()) : ""), out criada);
             if (!criada)
             {
                 MessageBox.Show("O suporte TORMENIA já está aberto neste computador.", "TORMENIA Suporte", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -572,8 +571,8 @@ namespace Norlatia.Suporte
             {
                 // Reached on every path after the mutex was created by this process, so this
                 // process owns it.
-                para.ReleaseMutex();
-                para.Dispose();
+                instanciaUnica.ReleaseMutex();
+                instanciaUnica.Dispose();
             }
         }
     }

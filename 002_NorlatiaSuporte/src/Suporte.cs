@@ -119,44 +119,44 @@ namespace Norlatia.Suporte {
             if (!VERSAO.IsMatch(c.Versao))
                 throw new FalhaDoSuporte("Configuração do suporte: versão inválida (" + c.Versao + ").");
 
-            Dictionary<string, object> s = Obj(j, "servidor");
-            c.Host  = Txt(s, "host",  true);
-            c.Chave = Txt(s, "chave", true);
+            Dictionary<string, object> servidor = Obj(j, "servidor");
+            c.Host  = Txt(servidor, "host",  true);
+            c.Chave = Txt(servidor, "chave", true);
             if (!HOST.IsMatch(c.Host))
                 throw new FalhaDoSuporte("Configuração do suporte: servidor inválido (" + c.Host + ").");
             if (!CHAVE.IsMatch(c.Chave))
                 throw new FalhaDoSuporte("Configuração do suporte: a chave pública do servidor não tem o formato esperado (44 letras, sem \"/\").");
 
-            Dictionary<string, object> ss = Obj(j, "sessao");
+            Dictionary<string, object> sessao = Obj(j, "sessao");
             // Ranges are 5–240 minutes for the limit, 1–30 for the warning and 1–60 for the wait
             // for acceptance.
-            c.LimiteSessaoMin = Num(ss, "limite_sessao_min", 60, 5, 240);
-            c.AvisoAntesMin   = Num(ss, "aviso_antes_min",   5,  1, 30);
-            c.EsperaAceiteMin = Num(ss, "espera_aceite_min", 10, 1, 60);
+            c.LimiteSessaoMin = Num(sessao, "limite_sessao_min", 60, 5, 240);
+            c.AvisoAntesMin   = Num(sessao, "aviso_antes_min",   5,  1, 30);
+            c.EsperaAceiteMin = Num(sessao, "espera_aceite_min", 10, 1, 60);
             // The warning must leave time before the end. With limit 60 and warning 5 it fires 55
             // minutes after acceptance, and limit 5 with warning 5 is refused.
             if (c.AvisoAntesMin >= c.LimiteSessaoMin)
                 throw new FalhaDoSuporte("Configuração do suporte: o aviso tem de vir antes do fim da sessão.");
 
-            Dictionary<string, object> r = Obj(j, "rustdesk");
-            c.RustDeskVersao  = Txt(r, "versao",  true);
-            c.RustDeskArquivo = Txt(r, "arquivo", true);
+            Dictionary<string, object> rustdesk = Obj(j, "rustdesk");
+            c.RustDeskVersao  = Txt(rustdesk, "versao",  true);
+            c.RustDeskArquivo = Txt(rustdesk, "arquivo", true);
             // Lower-cased before the regex so an upper-case hash is accepted. Conferir compares it
             // with lower-case hex.
-            c.RustDeskSha256  = (Txt(r, "sha256", true) ?? "").ToLowerInvariant();
+            c.RustDeskSha256  = (Txt(rustdesk, "sha256", true) ?? "").ToLowerInvariant();
             if (!SHA.IsMatch(c.RustDeskSha256))
                 throw new FalhaDoSuporte("Configuração do suporte: impressão (SHA-256) do RustDesk inválida.");
             // Only a bare file name passes. Anything with a directory part differs from its own
             // GetFileName.
             if (Path.GetFileName(c.RustDeskArquivo) != c.RustDeskArquivo)
                 throw new FalhaDoSuporte("Configuração do suporte: nome do arquivo do RustDesk inválido.");
-            c.AssinanteNome      = Txt(r, "assinante",          true);
+            c.AssinanteNome      = Txt(rustdesk, "assinante",          true);
             // Upper-cased to match X509Certificate2.Thumbprint, which Conferir also upper-cases.
             // 40 hex digits is the length of that thumbprint.
-            c.AssinanteImpressao = (Txt(r, "assinante_impressao", true) ?? "").ToUpperInvariant();
+            c.AssinanteImpressao = (Txt(rustdesk, "assinante_impressao", true) ?? "").ToUpperInvariant();
             if (!Regex.IsMatch(c.AssinanteImpressao, "^[0-9A-F]{40}$"))
                 throw new FalhaDoSuporte("Configuração do suporte: impressão do certificado do assinante inválida.");
-            c.CodigoFonte = Txt(r, "codigo_fonte", false);
+            c.CodigoFonte = Txt(rustdesk, "codigo_fonte", false);
 
             object k;
             // An absent "contato" keeps CONTATO_PADRAO. If it is present but its text comes back
@@ -372,8 +372,7 @@ namespace Norlatia.Suporte {
             if (modelo.IndexOf("{HOST}",  StringComparison.Ordinal) < 0 ||
                 modelo.IndexOf("{CHAVE}", StringComparison.Ordinal) < 0)
                 throw new FalhaDoSuporte("O modelo das travas do RustDesk não tem {HOST} e {CHAVE}.");
-            string t = modelo.Replace("{HOST}", c.Host).Replace("{CHAVE}", c.Chave);
-            return t.Replace("\r\n", "\n");
+            return modelo.Replace("{HOST}", c.Host).Replace("{CHAVE}", c.Chave).Replace("\r\n", "\n");
         }
 
         public static GravacaoDasTravas Gravar(string pastaConfig, string conteudo, DateTime agora) {
@@ -637,15 +636,15 @@ namespace Norlatia.Suporte {
 
     // O relógio da máquina pode ser ajustado no meio da sessão; aqui o tempo só anda para a frente.
     public sealed class RelogioMonotono : IRelogio {
-        private readonly System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
-        private readonly System.DateTime inicio = System.DateTime.Now;
+        private readonly Stopwatch sw = Stopwatch.StartNew();
+        private readonly DateTime inicio = DateTime.Now;
         private readonly double escala;
         /// <summary>
         /// Time is the wall clock at construction plus Stopwatch elapsed time multiplied by escala.
         /// With escala 60, one real second advances one minute. Zero or negative escala becomes 1.
         /// </summary>
         public RelogioMonotono(double escala) { this.escala = escala <= 0 ? 1 : escala; }
-        public System.DateTime Agora() { return inicio.AddTicks((long)(sw.Elapsed.Ticks * escala)); }
+        public DateTime Agora() { return inicio.AddTicks((long)(sw.Elapsed.Ticks * escala)); }
     }
 
     /// <summary>

@@ -83,10 +83,8 @@ namespace Norlatia.ImprimirRaw
             foreach (byte byteAtual in dados)
                 if (!(byteAtual == 10 || byteAtual == 13 ||
                       (byteAtual >= 32 && byteAtual <= 126))) return false;
-            string texto = Encoding.ASCII.GetString(dados);
-            char[] remover = { '\r', '\n' };
             // Trailing CR and LF are ignored, so a final newline still ends in "^XZ".
-            string conteudo = texto.TrimEnd(remover);
+            string conteudo = Encoding.ASCII.GetString(dados).TrimEnd('\r', '\n');
             return conteudo.StartsWith("^XA", StringComparison.Ordinal) &&
                    conteudo.EndsWith("^XZ", StringComparison.Ordinal);
         }
@@ -130,7 +128,7 @@ namespace Norlatia.ImprimirRaw
                 int identificador = StartDocPrinter(impressora, 1, documento);
                 if (identificador == 0)
                     return Erro("DOCUMENTO", Marshal.GetLastWin32Error(), 4);
-                bool documentoIniciado = false;
+                bool concluido = false;
                 try
                 {
                     if (!StartPagePrinter(impressora))
@@ -160,7 +158,7 @@ namespace Norlatia.ImprimirRaw
                     }
                     if (!EndPagePrinter(impressora))
                         return Erro("PAGINA", Marshal.GetLastWin32Error(), 5);
-                    documentoIniciado = true;
+                    concluido = true;
                 }
                 finally
                 {
@@ -168,14 +166,14 @@ namespace Norlatia.ImprimirRaw
                     // early returns from the page steps. "ERRO FIM" is printed only when every
                     // page step finished and only the document close failed.
                     bool encerrado = EndDocPrinter(impressora);
-                    if (documentoIniciado && !encerrado)
+                    if (concluido && !encerrado)
                         Console.Out.WriteLine("ERRO FIM " +
                                               Marshal.GetLastWin32Error());
-                    documentoIniciado = documentoIniciado && encerrado;
+                    concluido = concluido && encerrado;
                 }
                 // This line is reached only after the inner block completes without returning. A
                 // false flag here means EndDocPrinter failed, so the exit code is 7.
-                if (!documentoIniciado) return 7;
+                if (!concluido) return 7;
                 Console.Out.WriteLine("OK " + dados.Length + " " +
                                       identificador);
                 return 0;
