@@ -1,15 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data.Common;
-using System.Data.SqlTypes;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Norlatia.Instalador;
 
@@ -56,27 +50,27 @@ namespace Norlatia.Desinstalador
             if (inv != null) E.PastaBackup = inv.PastaBackup;
 
             Text = "YANDÉ Commerce — desinstalação" + (motor != null && motor.Sim != null ? "  [SIMULAÇÃO: só pastas de teste]" : "");
-            Font = Norlatia.Instalador.Ui.Fonte;
+            Font = Ui.Fonte;
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(760, 540);
-            try { Icon = Icon.ExtractAssociatedIcon(Norlatia.Instalador.Pacote.Executavel); } catch { }
+            try { Icon = Icon.ExtractAssociatedIcon(Pacote.Executavel); } catch { }
 
             Panel topo = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Color.White };
             Controls.Add(topo);
-            titulo = new Label { Left = 20, Top = 12, Width = 720, Height = 28, Font = new Font("Segoe UI", 13.5f, FontStyle.Bold), ForeColor = Norlatia.Instalador.Ui.Verde };
+            titulo = new Label { Left = 20, Top = 12, Width = 720, Height = 28, Font = new Font("Segoe UI", 13.5f, FontStyle.Bold), ForeColor = Ui.Verde };
             topo.Controls.Add(titulo);
-            sub = new Label { Left = 20, Top = 40, Width = 720, Height = 32, Font = Norlatia.Instalador.Ui.Fonte, ForeColor = Norlatia.Instalador.Ui.Cinza };
+            sub = new Label { Left = 20, Top = 40, Width = 720, Height = 32, Font = Ui.Fonte, ForeColor = Ui.Cinza };
             topo.Controls.Add(sub);
 
             Panel baixo = new Panel { Dock = DockStyle.Bottom, Height = 52 };
             Controls.Add(baixo);
             baixo.Controls.Add(new Label { Left = 0, Top = 0, Width = 760, Height = 1, BackColor = SystemColors.ControlDark });
-            baixo.Controls.Add(new Label { Left = 20, Top = 18, Width = 330, Height = 18, Font = Norlatia.Instalador.Ui.Pequena, ForeColor = Norlatia.Instalador.Ui.Cinza, Text = versao ?? "" });
-            voltar = Norlatia.Instalador.Ui.Botao(baixo, "< Voltar", 430, 12, 100);
-            avancar = Norlatia.Instalador.Ui.Botao(baixo, "Continuar >", 536, 12, 100);
-            cancelar = Norlatia.Instalador.Ui.Botao(baixo, "Cancelar", 648, 12, 92);
+            baixo.Controls.Add(new Label { Left = 20, Top = 18, Width = 330, Height = 18, Font = Ui.Pequena, ForeColor = Ui.Cinza, Text = versao ?? "" });
+            voltar = Ui.Botao(baixo, "< Voltar", 430, 12, 100);
+            avancar = Ui.Botao(baixo, "Continuar >", 536, 12, 100);
+            cancelar = Ui.Botao(baixo, "Cancelar", 648, 12, 92);
             voltar.Click += (s, e) => Voltar();
             avancar.Click += (s, e) => Avancar();
             cancelar.Click += (s, e) => Close();
@@ -227,21 +221,21 @@ namespace Norlatia.Desinstalador
             Nada = leitor.Nada && leitor.Erro == null;
             GravarRegistro();
 
-            string que = null, o = null;
+            string detalhe = null, oQueFazer = null;
             if (leitor.Erro != null)
             {
                 // Errors whose text starts with "A cópia" get the free-space advice instead of the
                 // generic one.
-                bool cop = leitor.Erro.StartsWith("A cópia");
-                if (leitor.Parou) que = "Mensagem do desinstalador: " + leitor.Motivo;
+                bool falhouACopia = leitor.Erro.StartsWith("A cópia");
+                if (leitor.Parou) detalhe = "Mensagem do desinstalador: " + leitor.Motivo;
                 else if (leitor.NaoRemovidos.Count > 0)
-                    que = "NÃO removido: " + string.Join("; ", leitor.NaoRemovidos.ToArray()) + ". O desinstalador ficou em " + Inv.Norlatia + " para rodar de novo.";
-                else que = "Veja o registro: o desinstalador não disse que terminou.";
-                o = cop ? "Libere espaço no disco (ou escolha outra pasta para a cópia, como um pendrive) e abra o desinstalador de novo. Se não der, envie o registro ao suporte da YANDÉ."
+                    detalhe = "NÃO removido: " + string.Join("; ", leitor.NaoRemovidos.ToArray()) + ". O desinstalador ficou em " + Inv.Norlatia + " para rodar de novo.";
+                else detalhe = "Veja o registro: o desinstalador não disse que terminou.";
+                oQueFazer = falhouACopia ? "Libere espaço no disco (ou escolha outra pasta para a cópia, como um pendrive) e abra o desinstalador de novo. Se não der, envie o registro ao suporte da YANDÉ."
                     : (leitor.NaoRemovidos.Count > 0 ? "Feche os programas da YANDÉ (ou reinicie o computador) e rode o desinstalador de novo: menu Iniciar › NORLATIA › Desinstalar NORLATIA Commerce."
                     : "Confira o motivo acima e abra o desinstalador de novo. Se não der, envie o registro ao suporte da YANDÉ.");
             }
-            Terminou(leitor.Erro, que, leitor.NadaApagado, o);
+            Terminou(leitor.Erro, detalhe, leitor.NadaApagado, oQueFazer);
         }
 
         internal void GravarRegistro()

@@ -80,7 +80,7 @@ namespace Norlatia.Desinstalador
             Match m;
             // Captured before any match, so indented detail lines land on the step that was
             // running when they arrived, even after a step line moves the index.
-            Passo atual0 = Atual;
+            Passo passoAtual = Atual;
 
             // Andamento da cópia de segurança, em bytes.
             if ((m = RCopia.Match(l)).Success)
@@ -113,7 +113,7 @@ namespace Norlatia.Desinstalador
             {
                 // A new "P/T" line closes the step still running before the index moves; a skipped
                 // step was never Andando, so it stays Pulado.
-                if (atual0 != null && atual0.Estado == EstadoDoPasso.Andando) Concluir(atual0);
+                if (passoAtual != null && passoAtual.Estado == EstadoDoPasso.Andando) Concluir(passoAtual);
                 // The script counts from 1 and the list from 0, so "3/7 ..." selects passos[2]. A
                 // number past the list leaves Atual null, but MaiorPasso still records it.
                 atual = int.Parse(m.Groups[1].Value) - 1;
@@ -178,7 +178,7 @@ namespace Norlatia.Desinstalador
             if ((m = RNaoRenomeado.Match(l)).Success)
             {
                 NaoRemovidos.Add(m.Groups[1].Value);
-                if (atual0 != null) atual0.Detalhe = "não renomeado: " + m.Groups[1].Value;
+                if (passoAtual != null) passoAtual.Detalhe = "não renomeado: " + m.Groups[1].Value;
                 return;
             }
             if ((m = RNaoRemovido.Match(l)).Success)
@@ -189,49 +189,49 @@ namespace Norlatia.Desinstalador
 
             // From here on, lines only refine the running step; lines that arrive before the first
             // step line are dropped.
-            if (atual0 == null) return;
+            if (passoAtual == null) return;
 
-            if (atual0.Tipo == "fechar" && (m = RFechado.Match(l)).Success)
+            if (passoAtual.Tipo == "fechar" && (m = RFechado.Match(l)).Success)
             {
                 fechados.Add(m.Groups[1].Value);
-                atual0.Detalhe = "fechado: " + string.Join(", ", fechados.ToArray());
+                passoAtual.Detalhe = "fechado: " + string.Join(", ", fechados.ToArray());
                 return;
             }
-            if (atual0.Tipo == "fechar" && l.Trim() == "nenhum aberto") { atual0.Detalhe = "nenhum aberto"; return; }
-            if (atual0.Tipo == "parar" && l.Trim() == "ja estava parado") { atual0.Detalhe = "já estava parado"; return; }
-            if (atual0.Tipo == "parar" && l.Trim() == "nao ha servico") { atual0.Detalhe = "não há servidor"; return; }
-            if (atual0.Tipo == "copia" && (m = RCopiaFeita.Match(l)).Success)
+            if (passoAtual.Tipo == "fechar" && l.Trim() == "nenhum aberto") { passoAtual.Detalhe = "nenhum aberto"; return; }
+            if (passoAtual.Tipo == "parar" && l.Trim() == "ja estava parado") { passoAtual.Detalhe = "já estava parado"; return; }
+            if (passoAtual.Tipo == "parar" && l.Trim() == "nao ha servico") { passoAtual.Detalhe = "não há servidor"; return; }
+            if (passoAtual.Tipo == "copia" && (m = RCopiaFeita.Match(l)).Success)
             {
                 CopiaFeita = long.Parse(m.Groups[1].Value);
                 CopiaEm = m.Groups[2].Value.Trim();
                 return;
             }
-            if (atual0.Tipo == "servico")
+            if (passoAtual.Tipo == "servico")
             {
-                if (l.Contains("marcado para remocao")) atual0.Detalhe = "marcado para remoção (sai ao reiniciar)";
-                else if (l.Trim().StartsWith("nao encontrado: servico")) atual0.Detalhe = "não havia serviço";
-                else if ((m = RRemovido.Match(l)).Success) atual0.Detalhe = "removido: " + m.Groups[1].Value.Replace("servico ", "");
+                if (l.Contains("marcado para remocao")) passoAtual.Detalhe = "marcado para remoção (sai ao reiniciar)";
+                else if (l.Trim().StartsWith("nao encontrado: servico")) passoAtual.Detalhe = "não havia serviço";
+                else if ((m = RRemovido.Match(l)).Success) passoAtual.Detalhe = "removido: " + m.Groups[1].Value.Replace("servico ", "");
                 return;
             }
-            if (atual0.Tipo == "firewall")
+            if (passoAtual.Tipo == "firewall")
             {
                 // Each removed line counts one rule. "nao encontrada" only writes its text while
                 // the count is still 0, so it cannot hide a count.
-                if (RRemovido.IsMatch(l)) { regras += 1; atual0.Detalhe = regras == 1 ? "1 regra removida" : regras + " regras removidas"; }
-                else if (l.Trim().StartsWith("nao encontrada: regra") && regras == 0) atual0.Detalhe = "não havia regras";
+                if (RRemovido.IsMatch(l)) { regras += 1; passoAtual.Detalhe = regras == 1 ? "1 regra removida" : regras + " regras removidas"; }
+                else if (l.Trim().StartsWith("nao encontrada: regra") && regras == 0) passoAtual.Detalhe = "não havia regras";
                 return;
             }
-            if (atual0.Tipo == "pareamento")
+            if (passoAtual.Tipo == "pareamento")
             {
-                if (l.Trim().StartsWith("renomeado: ")) { renomeados += 1; atual0.Detalhe = renomeados == 1 ? "1 pasta renomeada" : renomeados + " pastas renomeadas"; }
-                else if (l.Trim().StartsWith("nao encontrado: pareamento") && renomeados == 0) atual0.Detalhe = "não havia pareamento";
+                if (l.Trim().StartsWith("renomeado: ")) { renomeados += 1; passoAtual.Detalhe = renomeados == 1 ? "1 pasta renomeada" : renomeados + " pastas renomeadas"; }
+                else if (l.Trim().StartsWith("nao encontrado: pareamento") && renomeados == 0) passoAtual.Detalhe = "não havia pareamento";
                 return;
             }
-            if (atual0.Tipo == "remover")
+            if (passoAtual.Tipo == "remover")
             {
-                if (l.Trim() == "apagando os dados da loja") { atual0.Detalhe = "apagando os dados da loja…"; return; }
-                if (l.Trim().StartsWith("ainda em uso")) { atual0.Detalhe = "em uso; aguardando até 40 s…"; return; }
-                if ((m = RRemovido.Match(l)).Success) atual0.Detalhe = "removido: " + m.Groups[1].Value;
+                if (l.Trim() == "apagando os dados da loja") { passoAtual.Detalhe = "apagando os dados da loja…"; return; }
+                if (l.Trim().StartsWith("ainda em uso")) { passoAtual.Detalhe = "em uso; aguardando até 40 s…"; return; }
+                if ((m = RRemovido.Match(l)).Success) passoAtual.Detalhe = "removido: " + m.Groups[1].Value;
             }
         }
 
@@ -240,9 +240,9 @@ namespace Norlatia.Desinstalador
         {
             // The 6 skips " para ", so "... para C:\B\x.zip" yields "C:\B". A missing " para ", or
             // a path GetDirectoryName rejects, yields "".
-            int seta = texto.IndexOf(" para ");
-            if (seta < 0) return "";
-            try { return Path.GetDirectoryName(texto.Substring(seta + 6).Trim()) ?? ""; }
+            int inicioDoPara = texto.IndexOf(" para ");
+            if (inicioDoPara < 0) return "";
+            try { return Path.GetDirectoryName(texto.Substring(inicioDoPara + 6).Trim()) ?? ""; }
             catch { return ""; }
         }
 

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Security.Principal;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Norlatia.Instalador;
 
@@ -141,12 +140,12 @@ namespace Norlatia.Desinstalador
             // administrator account, whose ApplicationData is a different folder. Passing
             // /pareamento keeps the original user's folder for both the elevated run and the
             // temporary copy.
-            string destino = op.Pareamento ?? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string pareamento = op.Pareamento ?? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             if (!EhAdministrador())
             {
                 // Returns as soon as the elevated copy has started. That copy goes through this
                 // same path again as administrator and then makes the temporary copy.
-                return Elevar(Pacote.Executavel, string.IsNullOrEmpty(destino) ? "" : Util.Aspas("/pareamento:" + destino));
+                return Elevar(Pacote.Executavel, string.IsNullOrEmpty(pareamento) ? "" : Util.Aspas("/pareamento:" + pareamento));
             }
 
             // copia o .exe e o ps1 para %WINDIR%\Temp e roda de lá (/temporario)
@@ -161,15 +160,15 @@ namespace Norlatia.Desinstalador
 
                 File.Copy(Pacote.Executavel, Path.Combine(temporaria, NOME_TEMPORARIO));
                 File.Copy(achado, Path.Combine(temporaria, PS1));
-                string versao = AcharVersao(pasta);
-                if (versao != null)
+                string arquivoDaVersao = AcharVersao(pasta);
+                if (arquivoDaVersao != null)
                 {
                     // VERSAO.txt goes beside the copied .exe, the first place AcharVersao looks.
                     // That lets Versao() in the temporary run still find it.
-                    File.Copy(versao, Path.Combine(temporaria, "VERSAO.txt"));
+                    File.Copy(arquivoDaVersao, Path.Combine(temporaria, "VERSAO.txt"));
                 }
 
-                string argumentos = "/temporario" + (string.IsNullOrEmpty(destino) ? "" : " " + Util.Aspas("/pareamento:" + destino));
+                string argumentos = "/temporario" + (string.IsNullOrEmpty(pareamento) ? "" : " " + Util.Aspas("/pareamento:" + pareamento));
                 // Started directly, without the shell. This process is already administrator, so
                 // the child runs with the same rights and no second UAC prompt. We return 0 at
                 // once and the copy runs on its own.
@@ -296,12 +295,12 @@ namespace Norlatia.Desinstalador
             // Any failure gives an empty version instead of stopping the uninstaller.
             try
             {
-                string versao = AcharVersao(Path.GetDirectoryName(Pacote.Executavel));
-                if (versao == null)
+                string arquivoDaVersao = AcharVersao(Path.GetDirectoryName(Pacote.Executavel));
+                if (arquivoDaVersao == null)
                 {
                     return "";
                 }
-                using (Ambiente a = new Ambiente { KitExterno = Path.GetDirectoryName(versao) })
+                using (Ambiente a = new Ambiente { KitExterno = Path.GetDirectoryName(arquivoDaVersao) })
                 {
                     return Programa.Versao(a);
                 }
@@ -330,7 +329,7 @@ namespace Norlatia.Desinstalador
             return w;
         }
 
-        private static string Inventario_(Inventario i)
+        private static string LinhaDoInventario(Inventario i)
         {
             return "INVENTARIO servico=" + i.Servico + " regras=" + i.Regras.Count + " abertos=" + i.Abertos.Count +
                    " itens=" + i.Itens + " desinstaladores=" + i.Desinstaladores +
@@ -366,7 +365,7 @@ namespace Norlatia.Desinstalador
                 return 1;
             }
 
-            saida.WriteLine(Inventario_(inv));
+            saida.WriteLine(LinhaDoInventario(inv));
             if (inv.Nada)
             {
                 saida.WriteLine("FIM nada");
@@ -374,20 +373,20 @@ namespace Norlatia.Desinstalador
             }
 
             // Data deletion is requested only when data actually exists, even with /apagar.
-            Escolhas e2 = new Escolhas { ApagarDados = apagar && inv.TemDados, PastaBackup = inv.PastaBackup };
-            List<Passo> passos = Roteiro.Montar(inv, e2);
+            Escolhas escolhas = new Escolhas { ApagarDados = apagar && inv.TemDados, PastaBackup = inv.PastaBackup };
+            List<Passo> passos = Roteiro.Montar(inv, escolhas);
             Leitor leitor = new Leitor(passos);
-            saida.WriteLine("PASSOS_NA_TELA " + passos.Count + " CARIMBO " + e2.Carimbo);
+            saida.WriteLine("PASSOS_NA_TELA " + passos.Count + " CARIMBO " + escolhas.Carimbo);
 
-            int terminou = motor.Desinstalar(e2, delegate(string l)
+            int codigoDaRemocao = motor.Desinstalar(escolhas, delegate(string l)
             {
                 saida.WriteLine("| " + l);
                 leitor.Linha(l);
             });
-            leitor.Terminar(terminou);
+            leitor.Terminar(codigoDaRemocao);
 
-            saida.Write(leitor.Relatorio(terminou));
-            saida.WriteLine("COPIA_DESTINO " + e2.DestinoDaCopia);
+            saida.Write(leitor.Relatorio(codigoDaRemocao));
+            saida.WriteLine("COPIA_DESTINO " + escolhas.DestinoDaCopia);
 
             // The exit code is 0 only when the reader found no error in the log.
             return leitor.Erro == null ? 0 : 1;
@@ -409,11 +408,11 @@ namespace Norlatia.Desinstalador
                 saida.WriteLine("PROCURA_FALHOU " + e.Message);
                 return 1;
             }
-            saida.WriteLine(Inventario_(inv));
+            saida.WriteLine(LinhaDoInventario(inv));
 
-            Escolhas e2 = new Escolhas { ApagarDados = op.Apagar && inv.TemDados, PastaBackup = inv.PastaBackup };
+            Escolhas escolhas = new Escolhas { ApagarDados = op.Apagar && inv.TemDados, PastaBackup = inv.PastaBackup };
 
-            List<Passo> passos = Roteiro.Montar(inv, e2);
+            List<Passo> passos = Roteiro.Montar(inv, escolhas);
             Leitor leitor = new Leitor(passos);
 
             // mesma ordem das linhas que o PowerShell mandaria pelo canal
@@ -443,7 +442,7 @@ namespace Norlatia.Desinstalador
         /// The three-minute limit counts from construction, which is slightly before the window is
         /// shown.
         /// </summary>
-        private readonly System.DateTime inicio = DateTime.UtcNow;
+        private readonly DateTime inicio = DateTime.UtcNow;
         private readonly JanelaDesinstalador j;
         private readonly string pasta;
         private readonly bool apagar;
@@ -674,9 +673,9 @@ namespace Norlatia.Desinstalador
             passos[2].Bytes = 220200960;
             passos[2].ComContagem = true;
 
-            TelaProgresso p = new TelaProgresso(j);
-            j.Ir(p);
-            p.Registro(string.Join("\r\n", new string[] {
+            TelaProgresso progresso = new TelaProgresso(j);
+            j.Ir(progresso);
+            progresso.Registro(string.Join("\r\n", new string[] {
                 "  encontrado: desinstalador (.ps1) (C:\\Program Files\\NORLATIA\\norlatia-desinstalar.ps1)",
                 "  dados da loja (C:\\ProgramData\\Norlatia): vao ser APAGADOS, depois de copiados para C:\\NORLATIA-Backup\\antes-de-desinstalar-20261016-143000",
                 "  driver do leitor de digital (Futronic): FICA no Windows (pode servir a outros programas)",
@@ -696,8 +695,8 @@ namespace Norlatia.Desinstalador
             Estado(passos[6], EstadoDoPasso.Andando, "removido: NORLATIA Retaguarda");
             passos[6].Feitos = 9;
             passos[6].ComContagem = true;
-            p.RegistroVisivel = false; // na remoção, os passos sem o registro
-            p.Atualizar();
+            progresso.RegistroVisivel = false; // na remoção, os passos sem o registro
+            progresso.Atualizar();
             foto(j, "04b-progresso-remocao");
 
             // 05 o fim sem erro

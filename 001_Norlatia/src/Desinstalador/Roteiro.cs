@@ -35,42 +35,42 @@ namespace Norlatia.Desinstalador
         // Lê as linhas "ACHADO <o quê> <valor>" do script; as outras são para gente.
         public static Inventario Ler(IEnumerable<string> linhas, int codigo)
         {
-            Inventario i = new Inventario();
+            Inventario inv = new Inventario();
             string parou = null;
             foreach (string l in linhas)
             {
                 if (l.StartsWith("PAROU: ")) parou = l.Substring(7);
                 if (!l.StartsWith("ACHADO ")) continue;
-                string[] c = l.Substring(7).Split(new[] { ' ' }, 2);
-                string v = c.Length > 1 ? c[1] : "";
-                switch (c[0])
+                string[] campos = l.Substring(7).Split(new[] { ' ' }, 2);
+                string valor = campos.Length > 1 ? campos[1] : "";
+                switch (campos[0])
                 {
-                    case "servico": i.Servico = v; break;
-                    case "regra": i.Regras.Add(v); break;
-                    case "aberto": i.Abertos.Add(v); break;
-                    case "servidor": i.TemServidor = true; break;
-                    case "pdv": i.TemPdv = true; break;
-                    case "retaguarda": i.TemRetaguarda = true; break;
-                    case "versoes": i.VersoesGuardadas = int.Parse(v); break;
-                    case "atalhos": i.Atalhos = int.Parse(v); break;
-                    case "itens": i.Itens = int.Parse(v); break;
-                    case "desinstaladores": i.Desinstaladores = int.Parse(v); break;
-                    case "pareamento": i.Pareamentos.Add(v); break;
-                    case "backup": i.PastaBackup = v; break;
-                    case "norlatia": i.Norlatia = v; break;
+                    case "servico": inv.Servico = valor; break;
+                    case "regra": inv.Regras.Add(valor); break;
+                    case "aberto": inv.Abertos.Add(valor); break;
+                    case "servidor": inv.TemServidor = true; break;
+                    case "pdv": inv.TemPdv = true; break;
+                    case "retaguarda": inv.TemRetaguarda = true; break;
+                    case "versoes": inv.VersoesGuardadas = int.Parse(valor); break;
+                    case "atalhos": inv.Atalhos = int.Parse(valor); break;
+                    case "itens": inv.Itens = int.Parse(valor); break;
+                    case "desinstaladores": inv.Desinstaladores = int.Parse(valor); break;
+                    case "pareamento": inv.Pareamentos.Add(valor); break;
+                    case "backup": inv.PastaBackup = valor; break;
+                    case "norlatia": inv.Norlatia = valor; break;
                     case "dados":
                         // <arquivos> <bytes> <pasta>: a pasta pode ter espaços, fica por último.
-                        string[] d = v.Split(new[] { ' ' }, 3);
-                        i.TemDados = true;
-                        i.ArquivosDosDados = long.Parse(d[0]);
-                        i.BytesDosDados = long.Parse(d[1]);
-                        i.Dados = d[2];
+                        string[] d = valor.Split(new[] { ' ' }, 3);
+                        inv.TemDados = true;
+                        inv.ArquivosDosDados = long.Parse(d[0]);
+                        inv.BytesDosDados = long.Parse(d[1]);
+                        inv.Dados = d[2];
                         break;
                 }
             }
             if (parou != null || codigo != 0) throw new FalhaDeInstalacao(parou ?? "a procura terminou com o código " + codigo + ".");
-            i.ItensParaRemover = i.Itens + i.Desinstaladores;
-            return i;
+            inv.ItensParaRemover = inv.Itens + inv.Desinstaladores;
+            return inv;
         }
 
         // Espaço livre no disco da pasta, em bytes; -1 se não deu para ver.

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Norlatia.Instalador;
 
