@@ -24,11 +24,11 @@ mcs -nologo -r:System.Web.Extensions -out:"build/kit/programas/NORLATIA Retaguar
 # suporte-remoto/ (002): NORLATIA-Suporte.exe, the RustDesk stand-in (stubs/rustdesk, under the
 # file name suporte.json gives), RustDesk2.modelo.toml (from stubs/kit) and suporte.json with the
 # SHA-256 of each file, read by the tool (Configuracao) and by the installer (GuardarSuporte).
-s=build/kit/suporte-remoto
-cp build/Suporte/NORLATIA-Suporte.exe $s/
-mcs -nologo -out:$s/rustdesk.exe stubs/rustdesk/RustDesk.cs
-sha() { sha256sum "$s/$1" | cut -d' ' -f1; }
-cat > $s/suporte.json <<FIM
+remoto=build/kit/suporte-remoto
+cp build/Suporte/NORLATIA-Suporte.exe $remoto/
+mcs -nologo -out:$remoto/rustdesk.exe stubs/rustdesk/RustDesk.cs
+sha() { sha256sum "$remoto/$1" | cut -d' ' -f1; }
+cat > $remoto/suporte.json <<FIM
 {
   "versao": "1.0.0",
   "servidor": { "host": "127.0.0.1", "chave": "HtcRVZRelhNBIF+tUIWVKx+5fh4RWdRibHNiNCAww0A=" },

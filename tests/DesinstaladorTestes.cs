@@ -72,8 +72,7 @@ namespace Norlatia.Testes
             com[2].Estado = EstadoDoPasso.Andando;
             com[2].ComContagem = true;
             com[2].Bytes = 1500;
-            double pesos = com.Sum(p => p.Peso);
-            Assert.Equal((com[0].Peso + com[2].Peso * 0.5) / pesos, Roteiro.Geral(com), 6);
+            Assert.Equal((com[0].Peso + com[2].Peso * 0.5) / com.Sum(p => p.Peso), Roteiro.Geral(com), 6);
             foreach (Passo p in com) p.Estado = EstadoDoPasso.Feito;
             Assert.Equal(1, Roteiro.Geral(com));
         }

@@ -171,8 +171,7 @@ namespace Norlatia.Testes
             RegistroDeSessoes r = RegistroDeSessoes.Escolher(protegida, usuario);
             Assert.Equal(usuario, r.Pasta);                          // sem a pasta do instalador: a do usuário
             Assert.Equal(1, r.ProximoChamado());
-            var campos = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("chamado", "0041") };
-            r.Acrescentar(new DateTime(2024, 5, 1), campos);
+            r.Acrescentar(new DateTime(2024, 5, 1), new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("chamado", "0041") });
             r.Acrescentar(new DateTime(2024, 6, 1), new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("chamado", "0007") });
             Assert.Equal(42, RegistroDeSessoes.Escolher(protegida, usuario).ProximoChamado());
             Assert.Equal("{\"chamado\":\"0041\",\"protegido\":false}\r\n", File.ReadAllText(Path.Combine(usuario, "sessoes-2024-05.jsonl")));

@@ -65,9 +65,9 @@ namespace Norlatia.Testes
         // The CNPJ dialog: Consultar fills the fields from the registry, Guardar keeps them; then the licence page.
         const string Empresa = "{'esperar':'Empresas (CNPJ) desta loja'},{'clicar':'Adicionar…'},{'janela':'Empresa (CNPJ)'},{'texto':'CNPJ','valor':'11222333000181'},"
             + "{'clicar':'Consultar'},{'preenchido':'Bairro'},{'clicar':'Guardar'},{'esperar':'Empresas (CNPJ) desta loja'},{'clicar':'Avançar >'},{'esperar':'Licença da YANDÉ'},{'pausa':2},";
-        readonly Substitutos s;
+        readonly Substitutos substitutos;
 
-        public TelaTestes(Substitutos s) { this.s = s; }
+        public TelaTestes(Substitutos substitutos) { this.substitutos = substitutos; }
 
         static string Copia(string de)
         {
@@ -82,7 +82,7 @@ namespace Norlatia.Testes
         [Fact]
         public void ServidorPelasPaginasAteOFim()
         {
-            var t = s.Servidor.Value;
+            var t = substitutos.Servidor.Value;
             Assert.True(t.Item2 == 0 && t.Item3 == "OK\r\n", t.Item3);
             string config = File.ReadAllText(Path.Combine(Dados(t.Item1), "config", "store-node.json"));
             // The company as the registry stand-in has it, through the dialog into the store's config.
@@ -97,7 +97,7 @@ namespace Norlatia.Testes
             string r = Programas.Temporaria();
             // Enter in the CNPJ box consults the registry (not Guardar, the dialog's accept button).
             var enter = Task.Run(() => Programas.Xdotool("search --sync --onlyvisible --name \"^Empresa \\(CNPJ\\)$\" sleep 1 key Return"));
-            var t = s.Tela(r, "[{'marcar':'opcao-completo'},{'clicar':'Avançar >'},{'esperar':'Empresas (CNPJ) desta loja'},{'clicar':'Adicionar…'},{'janela':'Empresa (CNPJ)'},"
+            var t = substitutos.Tela(r, "[{'marcar':'opcao-completo'},{'clicar':'Avançar >'},{'esperar':'Empresas (CNPJ) desta loja'},{'clicar':'Adicionar…'},{'janela':'Empresa (CNPJ)'},"
                 + "{'texto':'CNPJ','valor':'11222333000181'},{'preenchido':'Bairro','segundos':10},"
                 // Guardar refuses a CNPJ whose check digits are wrong, and the dialog stays.
                 + "{'texto':'CNPJ','valor':'11.222.333/0001-82'},{'clicar':'Guardar'},{'janela':'Confira os dados'},{'clicar':''},{'janela':'Empresa (CNPJ)'},{'clicar':'Cancelar'},"
@@ -112,21 +112,21 @@ namespace Norlatia.Testes
         [Fact]
         public void AprovarPeloDialogo()
         {
-            string r = Copia(s.Servidor.Value.Item1), dados = Dados(r);
+            string r = Copia(substitutos.Servidor.Value.Item1), dados = Dados(r);
             // A Retaguarda on another computer asks the store server to pair, then the server is switched off.
             string pedido;
             Func<string, string, ProcessStartInfo> mono = (exe, args) => new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
-            ProcessStartInfo ret = mono(Path.Combine(r, "Program Files", "NORLATIA", "programas", "NORLATIA Retaguarda-win32-x64", "NORLATIA Retaguarda.exe"), "--norlatia-pareamento-local --norlatia-pareamento-porta=8444");
-            ret.EnvironmentVariables["NORLATIA_INSTALACAO_DADOS_TESTE"] = Programas.Temporaria();
+            ProcessStartInfo retaguarda = mono(Path.Combine(r, "Program Files", "NORLATIA", "programas", "NORLATIA Retaguarda-win32-x64", "NORLATIA Retaguarda.exe"), "--norlatia-pareamento-local --norlatia-pareamento-porta=8444");
+            retaguarda.EnvironmentVariables["NORLATIA_INSTALACAO_DADOS_TESTE"] = Programas.Temporaria();
             using (Process servidor = Process.Start(mono(Path.Combine(r, "Program Files", "NORLATIA", "servidor-loja", "servico", "NorlatiaServidor.exe"), "--console --setup \"" + Path.Combine(dados, "config", "store-node.json") + "\"")))
-            using (Process programa = servidor.StandardOutput.ReadLine() == null ? null : Process.Start(ret))
+            using (Process programa = servidor.StandardOutput.ReadLine() == null ? null : Process.Start(retaguarda))
             {
                 pedido = programa.StandardOutput.ReadLine().Split(' ')[1];
                 programa.Kill();
                 servidor.StandardInput.Close();
                 servidor.WaitForExit();
             }
-            var t = s.Tela(r, "[{'marcar':'opcao-aprovar'},{'clicar':'Avançar >'},{'janela':'Aprovar um computador'},{'pausa':1},"
+            var t = substitutos.Tela(r, "[{'marcar':'opcao-aprovar'},{'clicar':'Avançar >'},{'janela':'Aprovar um computador'},{'pausa':1},"
                 + "{'texto':'Nome deste computador na loja (ex.: Caixa 001, Retaguarda)','valor':'Retaguarda 2'},{'clicar':'Aprovar'},{'janela':'Confira o código'},{'clicar':''},{'pausa':1},{'clicar':''},"
                 + "{'clicar':'Fechar'},{'esperar':'Este computador já tem o servidor da loja'}]");
             Assert.True(t.Codigo == 0 && t.Texto == "OK\r\n", t.Texto);
@@ -137,9 +137,9 @@ namespace Norlatia.Testes
         [Fact]
         public void AtualizadorComecaSozinhoEReabre()
         {
-            string r = Copia(s.Servidor.Value.Item1);
+            string r = Copia(substitutos.Servidor.Value.Item1);
             // No click: the update starts after 5 s, and 5 s after it ends the Retaguarda reopens and the window closes.
-            var t = s.Tela(r, "[{'esperar':'Atualizar esta loja'},{'esperar':'Pronto','segundos':60},{'pausa':30,'segundos':40}]",
+            var t = substitutos.Tela(r, "[{'esperar':'Atualizar esta loja'},{'esperar':'Pronto','segundos':60},{'pausa':30,'segundos':40}]",
                 Path.Combine(Programas.Build, "Atualizador", "NORLATIA-Instalador.exe"), "/reabrir:retaguarda");
             Assert.True(t.Codigo == 0 && t.Texto == null, t.Texto);
             Assert.True(File.Exists(Path.Combine(r, "ProgramData", "reabriu-retaguarda.txt")));

@@ -48,20 +48,20 @@ static class RustDesk {
             string[] linhas = File.ReadAllLines(tomado);
             File.Delete(tomado);
             foreach (string linha in linhas) {
-                string[] p = linha.Trim().Split(new char[] { ' ' }, 2);
-                string resto = p.Length > 1 ? p[1].Trim() : "";
-                if (p[0] == "pedido") {
+                string[] partes = linha.Trim().Split(new char[] { ' ' }, 2);
+                string resto = partes.Length > 1 ? partes[1].Trim() : "";
+                if (partes[0] == "pedido") {
                     abertas.Add(proxima);
                     Escrever("src/server/connection.rs:1042", "#" + proxima + " Connection opened from " + (resto != "" ? resto : "127.0.0.1:" + (50000 + proxima)) + ".");
                     proxima++;
-                } else if (p[0] == "aceitar") {
+                } else if (partes[0] == "aceitar") {
                     Escrever("src/server/connection.rs:1610", "peer info supported_encoding SupportedEncoding { h264: false, h265: false, vp8: true, av1: true }");
-                } else if (p[0] == "fechar" && abertas.Count > 0) {
+                } else if (partes[0] == "fechar" && abertas.Count > 0) {
                     Escrever("src/server/connection.rs:2475", "#" + abertas[abertas.Count - 1] + " Connection closed: " + (resto != "" ? resto : "Closed manually by the peer"));
                     abertas.RemoveAt(abertas.Count - 1);
-                } else if (p[0] == "esperar") {
+                } else if (partes[0] == "esperar") {
                     Thread.Sleep((int)(double.Parse(resto, System.Globalization.CultureInfo.InvariantCulture) * 1000));
-                } else if (p[0] == "sair") {
+                } else if (partes[0] == "sair") {
                     Escrever("src/main.rs:60", "Exit");
                     return 0;
                 }
@@ -83,8 +83,7 @@ static class RustDesk {
     }
 
     static void Escrever(string modulo, string mensagem) {
-        DateTimeOffset t = DateTimeOffset.Now;
-        string linha = "[" + t.ToString("yyyy-MM-dd HH:mm:ss.ffffff zzz", System.Globalization.CultureInfo.InvariantCulture)
+        string linha = "[" + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffff zzz", System.Globalization.CultureInfo.InvariantCulture)
             + "] INFO [" + modulo + "] " + mensagem + "\n";
         byte[] b = Encoding.UTF8.GetBytes(linha);
         using (FileStream f = new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))

@@ -14,7 +14,7 @@
 #define ERROR_INVALID_PRINTER_NAME 1801
 
 typedef struct { char pasta[4096]; FILE *arquivo; int trabalho; } Impressora;
-typedef struct { const uint16_t *nome, *saida, *tipo; } DocInfo1;
+typedef struct { const uint16_t *nome, *saida, *tipo; } DOC_INFO_1;
 
 /* UTF-16 from the caller to UTF-8 for the file system. */
 static void utf8(const uint16_t *s, char *d, size_t max)
@@ -44,7 +44,7 @@ int OpenPrinterW(const uint16_t *nome, Impressora **saida, void *padrao)
     return 1;
 }
 
-int StartDocPrinterW(Impressora *p, int nivel, DocInfo1 *doc)
+int StartDocPrinterW(Impressora *p, int nivel, DOC_INFO_1 *doc)
 {
     char arquivo[4200]; struct stat st;
     if (!p || p->arquivo) { errno = ERROR_INVALID_HANDLE; return 0; }

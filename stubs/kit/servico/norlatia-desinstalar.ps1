@@ -39,62 +39,62 @@ function Item([string]$nome, [string]$caminho) { [pscustomobject]@{ Nome = $nome
 
 # O que o instalador deixou neste computador.
 function Procurar {
-    $i = [ordered]@{}
+    $inv = [ordered]@{}
     if ($Simular) {
-        $i.Servico = $SimServico
-        $i.Regras = @(if ($SimRegras -eq 'presentes') { 'NORLATIA servidor da loja (8443)'; 'NORLATIA pareamento (8444)' })
-        $i.Abertos = @($SimAbertos -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ })
+        $inv.Servico = $SimServico
+        $inv.Regras = @(if ($SimRegras -eq 'presentes') { 'NORLATIA servidor da loja (8443)'; 'NORLATIA pareamento (8444)' })
+        $inv.Abertos = @($SimAbertos -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ })
     } else {
         $s = Get-Service -Name $SERVICO -ErrorAction SilentlyContinue
-        $i.Servico = if (-not $s) { 'ausente' } elseif ($s.Status -eq 'Running') { 'ligado' } else { 'parado' }
-        $i.Regras = @(Get-NetFirewallRule -DisplayName 'NORLATIA*' -ErrorAction SilentlyContinue | ForEach-Object { $_.DisplayName } | Sort-Object -Unique)
-        $i.Abertos = @(Get-Process | Where-Object { $_.Path -and $_.Path.StartsWith($Norlatia, 'OrdinalIgnoreCase') -and $_.ProcessName -ne $SERVICO } | ForEach-Object { $_.ProcessName } | Sort-Object -Unique)
+        $inv.Servico = if (-not $s) { 'ausente' } elseif ($s.Status -eq 'Running') { 'ligado' } else { 'parado' }
+        $inv.Regras = @(Get-NetFirewallRule -DisplayName 'NORLATIA*' -ErrorAction SilentlyContinue | ForEach-Object { $_.DisplayName } | Sort-Object -Unique)
+        $inv.Abertos = @(Get-Process | Where-Object { $_.Path -and $_.Path.StartsWith($Norlatia, 'OrdinalIgnoreCase') -and $_.ProcessName -ne $SERVICO } | ForEach-Object { $_.ProcessName } | Sort-Object -Unique)
     }
     $programas = Junta $Norlatia 'programas'
-    $i.Outros = @(foreach ($f in @(Filhos $Norlatia) + @(Filhos $programas)) {
+    $inv.Outros = @(foreach ($f in @(Filhos $Norlatia) + @(Filhos $programas)) {
         if ($f.FullName -eq $programas -or $DESINSTALADORES -contains $f.Name) { continue }
         Item $(if ($NOMES[$f.Name]) { $NOMES[$f.Name] } else { $f.Name }) $f.FullName
     })
-    $i.Desinstaladores = @($DESINSTALADORES | ForEach-Object { Junta $Norlatia $_ } | Where-Object { Test-Path -LiteralPath $_ } | ForEach-Object { Item 'desinstalador' $_ })
-    $i.Versoes = @($i.Outros | Where-Object { (Split-Path $_.Caminho -Leaf) -match '\.anterior' }).Count
-    $i.Atalhos = @(foreach ($p in $MenuIniciar, $ProgramasDoUsuario, $AreaDeTrabalho, $AreaDeTrabalhoDoUsuario) {
+    $inv.Desinstaladores = @($DESINSTALADORES | ForEach-Object { Junta $Norlatia $_ } | Where-Object { Test-Path -LiteralPath $_ } | ForEach-Object { Item 'desinstalador' $_ })
+    $inv.Versoes = @($inv.Outros | Where-Object { (Split-Path $_.Caminho -Leaf) -match '\.anterior' }).Count
+    $inv.Atalhos = @(foreach ($p in $MenuIniciar, $ProgramasDoUsuario, $AreaDeTrabalho, $AreaDeTrabalhoDoUsuario) {
         Filhos $p | Where-Object { $_.Extension -eq '.lnk' -and ($p -eq $MenuIniciar -or $p -eq $ProgramasDoUsuario -or $_.Name -match 'NORLATIA|YAND') } | ForEach-Object { Item "atalho $($_.BaseName)" $_.FullName }
     })
-    $i.Dados = $null
+    $inv.Dados = $null
     if (Test-Path -LiteralPath $DadosRaiz -PathType Container) {
         $a = Arquivos $DadosRaiz
-        if ($a.Count -gt 0) { $i.Dados = @{ Arquivos = $a.Count; Bytes = (Bytes $a) } }
+        if ($a.Count -gt 0) { $inv.Dados = @{ Arquivos = $a.Count; Bytes = (Bytes $a) } }
     }
-    $i.Pareamentos = @(if ($Pareamento) { foreach ($n in 'NORLATIA PDV', 'NORLATIA Retaguarda') {
+    $inv.Pareamentos = @(if ($Pareamento) { foreach ($n in 'NORLATIA PDV', 'NORLATIA Retaguarda') {
         $p = Junta (Junta $Pareamento $n) 'norlatia-computador'
         if (Test-Path -LiteralPath $p -PathType Container) { Item "pareamento $n" $p }
     } })
-    $i.Nada = $i.Servico -eq 'ausente' -and $i.Regras.Count + $i.Abertos.Count + $i.Outros.Count + $i.Desinstaladores.Count + $i.Atalhos.Count -eq 0 -and -not $i.Dados
-    $i
+    $inv.Nada = $inv.Servico -eq 'ausente' -and $inv.Regras.Count + $inv.Abertos.Count + $inv.Outros.Count + $inv.Desinstaladores.Count + $inv.Atalhos.Count -eq 0 -and -not $inv.Dados
+    $inv
 }
 
-function Mostrar($i, [bool]$achados) {
+function Mostrar($inv, [bool]$achados) {
     Diga 'NORLATIA Commerce neste computador:'
-    if ($i.Servico -ne 'ausente') { Diga "  encontrado: servico $SERVICO ($($i.Servico))" }
-    foreach ($r in $i.Regras) { Diga "  encontrado: regra do firewall $r" }
-    foreach ($a in $i.Abertos) { Diga "  aberto agora: $a" }
-    foreach ($o in $i.Outros + $i.Desinstaladores + $i.Atalhos + $i.Pareamentos) { Diga "  encontrado: $($o.Nome) ($($o.Caminho))" }
-    if ($i.Dados) { Diga "  dados da loja ($DadosRaiz): $($i.Dados.Arquivos) arquivos, $($i.Dados.Bytes) bytes" }
+    if ($inv.Servico -ne 'ausente') { Diga "  encontrado: servico $SERVICO ($($inv.Servico))" }
+    foreach ($r in $inv.Regras) { Diga "  encontrado: regra do firewall $r" }
+    foreach ($a in $inv.Abertos) { Diga "  aberto agora: $a" }
+    foreach ($o in $inv.Outros + $inv.Desinstaladores + $inv.Atalhos + $inv.Pareamentos) { Diga "  encontrado: $($o.Nome) ($($o.Caminho))" }
+    if ($inv.Dados) { Diga "  dados da loja ($DadosRaiz): $($inv.Dados.Arquivos) arquivos, $($inv.Dados.Bytes) bytes" }
     Diga '  driver do leitor de digital (Futronic): FICA no Windows (pode servir a outros programas)'
     if (-not $achados) { return }
-    if ($i.Servico -ne 'ausente') { Diga "ACHADO servico $($i.Servico)" }
-    foreach ($r in $i.Regras) { Diga "ACHADO regra $r" }
-    foreach ($a in $i.Abertos) { Diga "ACHADO aberto $a" }
+    if ($inv.Servico -ne 'ausente') { Diga "ACHADO servico $($inv.Servico)" }
+    foreach ($r in $inv.Regras) { Diga "ACHADO regra $r" }
+    foreach ($a in $inv.Abertos) { Diga "ACHADO aberto $a" }
     foreach ($p in $NOMES.Keys) {
-        $o = $i.Outros | Where-Object { (Split-Path $_.Caminho -Leaf) -eq $p }
+        $o = $inv.Outros | Where-Object { (Split-Path $_.Caminho -Leaf) -eq $p }
         if ($o) { Diga "ACHADO $(@{ 'servidor-loja' = 'servidor'; 'NORLATIA PDV-win32-x64' = 'pdv'; 'NORLATIA Retaguarda-win32-x64' = 'retaguarda' }[$p]) $($o.Caminho)" }
     }
-    Diga "ACHADO versoes $($i.Versoes)"
-    Diga "ACHADO atalhos $($i.Atalhos.Count)"
-    Diga "ACHADO itens $($i.Outros.Count)"
-    Diga "ACHADO desinstaladores $($i.Desinstaladores.Count)"
-    if ($i.Dados) { Diga "ACHADO dados $($i.Dados.Arquivos) $($i.Dados.Bytes) $DadosRaiz" }
-    foreach ($p in $i.Pareamentos) { Diga "ACHADO pareamento $($p.Caminho)" }
+    Diga "ACHADO versoes $($inv.Versoes)"
+    Diga "ACHADO atalhos $($inv.Atalhos.Count)"
+    Diga "ACHADO itens $($inv.Outros.Count)"
+    Diga "ACHADO desinstaladores $($inv.Desinstaladores.Count)"
+    if ($inv.Dados) { Diga "ACHADO dados $($inv.Dados.Arquivos) $($inv.Dados.Bytes) $DadosRaiz" }
+    foreach ($p in $inv.Pareamentos) { Diga "ACHADO pareamento $($p.Caminho)" }
     Diga "ACHADO backup $PastaBackup"
     Diga "ACHADO norlatia $Norlatia"
 }

@@ -91,12 +91,12 @@ function Selar([string]$senha) {
         cifra = [Convert]::ToBase64String($cifra); hmac = [Convert]::ToBase64String($mac) }
 }
 function Abrir([string]$arquivo, [string]$senha, [string]$seFalhar) {
-    $y = Get-Content -LiteralPath $arquivo -Raw | ConvertFrom-Json
-    if ($y.formato -ne 'norlatia-cofre-recuperacao-1') { Parou "$arquivo nao e uma copia de recuperacao do cofre. $seFalhar" }
-    $iv = [Convert]::FromBase64String($y.iv); $cifra = [Convert]::FromBase64String($y.cifra)
-    $k = Derivar $senha ([Convert]::FromBase64String($y.sal))
+    $conteudo = Get-Content -LiteralPath $arquivo -Raw | ConvertFrom-Json
+    if ($conteudo.formato -ne 'norlatia-cofre-recuperacao-1') { Parou "$arquivo nao e uma copia de recuperacao do cofre. $seFalhar" }
+    $iv = [Convert]::FromBase64String($conteudo.iv); $cifra = [Convert]::FromBase64String($conteudo.cifra)
+    $k = Derivar $senha ([Convert]::FromBase64String($conteudo.sal))
     $mac = [Security.Cryptography.HMACSHA256]::new([byte[]]$k[32..63]).ComputeHash([byte[]]($iv + $cifra))
-    if ([Convert]::ToBase64String($mac) -ne $y.hmac) { Parou "as chaves do cofre NAO foram restauradas: a senha nao abre $arquivo (confira a senha e o arquivo). $seFalhar" }
+    if ([Convert]::ToBase64String($mac) -ne $conteudo.hmac) { Parou "as chaves do cofre NAO foram restauradas: a senha nao abre $arquivo (confira a senha e o arquivo). $seFalhar" }
     $aes = [Security.Cryptography.Aes]::Create(); $aes.Key = [byte[]]$k[0..31]; $aes.IV = $iv
     [Text.Encoding]::UTF8.GetString($aes.CreateDecryptor().TransformFinalBlock($cifra, 0, $cifra.Length)) | ConvertFrom-Json
 }

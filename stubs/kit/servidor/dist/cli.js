@@ -42,12 +42,12 @@ if (comando === 'configurar') {
   const loja = ler(pos[0]);
   if (!loja) falha('arquivo da loja não encontrado: ' + pos[0]);
   // stdin: the owner's password twice, then the PIN twice or one empty line for no PIN.
-  const l = fs.readFileSync(0, 'utf8').split(/\r?\n/);
-  if (!l[0] || l[0] !== l[1]) falha('as duas senhas do proprietário não conferem');
-  if (l[2] && l[2] !== l[3]) falha('os dois PINs do proprietário não conferem');
+  const linhas = fs.readFileSync(0, 'utf8').split(/\r?\n/);
+  if (!linhas[0] || linhas[0] !== linhas[1]) falha('as duas senhas do proprietário não conferem');
+  if (linhas[2] && linhas[2] !== linhas[3]) falha('os dois PINs do proprietário não conferem');
   const { proprietario, ...resto } = loja;
   gravar(config, { ...resto, listen: { adminPort: 8443, pairingPort: 8444 }, configuradaEm: new Date().toISOString() });
-  gravar(path.join(banco, 'usuarios.json'), [{ acesso: proprietario.acesso, nome: proprietario.nome, perfil: 'proprietario', senha: hash(l[0]), pin: l[2] ? hash(l[2]) : null }]);
+  gravar(path.join(banco, 'usuarios.json'), [{ acesso: proprietario.acesso, nome: proprietario.nome, perfil: 'proprietario', senha: hash(linhas[0]), pin: linhas[2] ? hash(linhas[2]) : null }]);
   gravar(path.join(banco, 'computadores.json'), []);
   fs.rmSync(path.join(banco, 'pareamento'), { recursive: true, force: true });
   console.log('Loja "' + loja.organizacao.nome + '" configurada com ' + loja.cnpjs.length + ' CNPJ(s); proprietário ' + proprietario.acesso + '.');
