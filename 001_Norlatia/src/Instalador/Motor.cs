@@ -218,8 +218,7 @@ namespace Norlatia.Instalador {
             } catch { return false; }
         }
         private int PortaConfigurada(string nome) {
-            System.Web.Script.Serialization.JavaScriptSerializer s = new System.Web.Script.Serialization.JavaScriptSerializer();
-            Dictionary<string, object> c = s.Deserialize<Dictionary<string, object>>(File.ReadAllText(amb.Config));
+            Dictionary<string, object> c = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(amb.Config));
             Dictionary<string, object> ports = c.ContainsKey("listen") ? c["listen"] as Dictionary<string, object> : null;
             object v;
             // JavaScriptSerializer gives an int only for a whole number that fits. A quoted port,
@@ -294,8 +293,8 @@ namespace Norlatia.Instalador {
             // These entries are extracted on every operation, whatever is installed.
             List<string> p = new List<string>(); p.Add("servico/"); p.Add("VERSAO.txt"); p.Add("GUIA-DE-INSTALACAO.md"); p.Add("ATUALIZADOR.txt"); p.Add("suporte-remoto/");
             if (servidor) { p.Add("servidor/"); p.Add("node/"); }
-            if (pdv) p.Add("programas/NORLATIA PDV-win32-x64/");
-            if (retaguarda) p.Add("programas/NORLATIA Retaguarda-win32-x64/");
+            if (pdv) p.Add("programas/" + PASTA_PDV + "/");
+            if (retaguarda) p.Add("programas/" + PASTA_RETAGUARDA + "/");
             if (pdv || retaguarda) p.Add("programas/leitor-digital/"); // o PDV e a Retaguarda usam o leitor
             return p;
         }
@@ -331,12 +330,12 @@ namespace Norlatia.Instalador {
             if (!pdv && !retaguarda) return;
             ultimaParada = null; ultimoErro = null;
             // This gives "pdv", "retaguarda" or "pdv,retaguarda" for the -Programas parameter.
-            string quais = (pdv ? "pdv" : "") + (pdv && retaguarda != false ? "," : "") + (retaguarda ? "retaguarda" : "");
+            string quais = (pdv ? "pdv" : "") + (pdv && retaguarda ? "," : "") + (retaguarda ? "retaguarda" : "");
             string args = "-NoProfile -ExecutionPolicy Bypass -File " + Util.Aspas(Path.Combine(kit, "servico", "norlatia-programas.ps1"))
                 + " -Kit " + Util.Aspas(kit) + " -Para " + Util.Aspas(amb.Programas) + " -Atalhos " + Util.Aspas(amb.AreaDeTrabalho)
                 + " -MenuIniciar " + Util.Aspas(amb.MenuIniciar) + " -Programas " + quais
                 + (amb.Atualizador ? " -Atualizador" : "") + " -Dados " + Util.Aspas(amb.Dados) + (amb.Simular ? " -Simular" : "") + ArgTemporarias;
-            if (Rodar(PowerShell, args, null, null) != 0) Falhou((amb.Atualizador ? "Os programas não foram atualizados." : "Os programas não foram instalados."));
+            if (Rodar(PowerShell, args, null, null) != 0) Falhou(amb.Atualizador ? "Os programas não foram atualizados." : "Os programas não foram instalados.");
         }
 
         private static string J(string s) {
@@ -484,8 +483,7 @@ namespace Norlatia.Instalador {
                 return;
             }
             try {
-                System.Web.Script.Serialization.JavaScriptSerializer js = new System.Web.Script.Serialization.JavaScriptSerializer();
-                Dictionary<string, object> m = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(origem, "suporte.json"), Encoding.UTF8));
+                Dictionary<string, object> m = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(origem, "suporte.json"), Encoding.UTF8));
                 string versao = m != null && m.ContainsKey("versao") ? m["versao"] as string : null;
                 // The version becomes a folder name. It must be 1 to 40 characters, start with a
                 // letter or digit, and use only letters, digits, ".", "_" and "-", so it can hold
@@ -616,11 +614,11 @@ namespace Norlatia.Instalador {
             Type t = Type.GetTypeFromProgID("WScript.Shell");
             object shell = Activator.CreateInstance(t);
             try {
-                object acesso = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
-                acesso.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, acesso, new object[] { alvo });
-                acesso.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, acesso, new object[] { pastaDeTrabalho });
-                acesso.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, acesso, null);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(acesso);
+                object atalho = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+                atalho.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, atalho, new object[] { alvo });
+                atalho.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, atalho, new object[] { pastaDeTrabalho });
+                atalho.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, atalho, null);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(atalho);
             } finally {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(shell);
             }

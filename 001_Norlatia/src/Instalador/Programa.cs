@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Principal;
 using System.Text;
 using System.Windows.Forms;
-using IOFile = System.IO.File;
 
 namespace Norlatia.Instalador
 {
@@ -31,33 +30,33 @@ namespace Norlatia.Instalador
                 // copy is open, 0 otherwise.
                 return 2;
             }
-            bool captura = op.Respostas != null;
+            bool silencioso = op.Respostas != null;
             // In simulation, the lock name comes from the simulated Program Files, so a simulated
             // run does not collide with a real one.
-            string travaDe = TravaDeInstancia.NomeDaPasta(Path.Combine(op.Simular != null ? Path.Combine(op.Simular, "Program Files") : Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NORLATIA"));
+            string arquivoDaTrava = TravaDeInstancia.NomeDaPasta(Path.Combine(op.Simular != null ? Path.Combine(op.Simular, "Program Files") : Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NORLATIA"));
 
             if (op.Simular == null && !EhAdministrador())
             {
-                if (captura)
+                if (silencioso)
                 {
-                    // Capture mode runs without a window, so it cannot show the elevation prompt.
+                    // Silent mode runs without a window, so it cannot show the elevation prompt.
                     Console.Error.WriteLine("Execute em um prompt de administrador.");
                     return 1;
                 }
                 // When a copy is already open, the user is told so and no second elevated copy is
                 // started.
-                return TravaDeInstancia.JaAberto(travaDe) ? AvisarJaAberto(op) : Elevar(args);
+                return TravaDeInstancia.JaAberto(arquivoDaTrava) ? AvisarJaAberto(op) : Elevar(args);
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            using (TravaDeInstancia trava = TravaDeInstancia.Pegar(travaDe))
+            using (TravaDeInstancia trava = TravaDeInstancia.Pegar(arquivoDaTrava))
             {
                 if (trava == null) return AvisarJaAberto(op);
                 using (Ambiente amb = Ambiente.Criar(op))
                 {
                     // Both modes still hold the single-instance lock while they run.
                     if (op.Capturas != null) return Capturas.Gerar(amb, op.Capturas);
-                    if (captura) return Silencioso.Rodar(amb, op.Respostas);
+                    if (silencioso) return Silencioso.Rodar(amb, op.Respostas);
 
                     Assistente janela = new Assistente(amb, false);
                     if (op.Tela != null) new RoteiroDeTela(janela, op.Tela);
@@ -72,30 +71,30 @@ namespace Norlatia.Instalador
             bool atualizando;
             try
             {
-                atualizando = op.Kit != null ? IOFile.Exists(Path.Combine(op.Kit, "ATUALIZADOR.txt")) : Pacote.LerTexto("ATUALIZADOR.txt") != null;
+                atualizando = op.Kit != null ? File.Exists(Path.Combine(op.Kit, "ATUALIZADOR.txt")) : Pacote.LerTexto("ATUALIZADOR.txt") != null;
             }
             catch
             {
                 atualizando = false;
             }
-            string conversa = (atualizando ? "O atualizador" : "O instalador") + " já está aberto neste computador.\r\nUse a janela que está aberta ou espere ela terminar. Nada foi alterado.";
+            string mensagem = (atualizando ? "O atualizador" : "O instalador") + " já está aberto neste computador.\r\nUse a janela que está aberta ou espere ela terminar. Nada foi alterado.";
             if (op.Respostas != null)
             {
                 // The first output line carries the result for whoever reads standard output.
                 // UTF-8 is written without a byte-order mark, and AutoFlush sends each line out at
                 // once.
-                StreamWriter entrada = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
-                entrada.WriteLine("RESULTADO: FALHOU");
-                entrada.WriteLine(conversa);
+                StreamWriter saida = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
+                saida.WriteLine("RESULTADO: FALHOU");
+                saida.WriteLine(mensagem);
                 return 3;
             }
             if (op.Tela != null)
             {
                 // In a screen script run, the message goes to a file next to the script.
-                IOFile.WriteAllText(op.Tela + ".resultado.txt", conversa);
+                File.WriteAllText(op.Tela + ".resultado.txt", mensagem);
                 return 3;
             }
-            MessageBox.Show(conversa, "YANDÉ Commerce", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(mensagem, "YANDÉ Commerce", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return 3;
         }
 
@@ -113,9 +112,9 @@ namespace Norlatia.Instalador
         {
             try
             {
-                List<string> pedir = new List<string>();
-                foreach (string a in args) pedir.Add(Util.Aspas(a));
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Pacote.Executavel, string.Join(" ", pedir.ToArray()))
+                List<string> argumentos = new List<string>();
+                foreach (string a in args) argumentos.Add(Util.Aspas(a));
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Pacote.Executavel, string.Join(" ", argumentos.ToArray()))
                 {
                     UseShellExecute = true,
                     Verb = "runas",
@@ -135,9 +134,9 @@ namespace Norlatia.Instalador
         {
             try
             {
-                string varios = amb.KitExterno != null ? IOFile.ReadAllText(Path.Combine(amb.KitExterno, "VERSAO.txt")) : Pacote.LerTexto("VERSAO.txt");
+                string conteudo = amb.KitExterno != null ? File.ReadAllText(Path.Combine(amb.KitExterno, "VERSAO.txt")) : Pacote.LerTexto("VERSAO.txt");
                 string commit = "", montada = "";
-                foreach (string linha in (varios ?? "").Split('\n'))
+                foreach (string linha in (conteudo ?? "").Split('\n'))
                 {
                     string l = linha.Trim();
                     // Reads "montado em YYYY-MM-DD" by fixed positions. The year is at index 11,
@@ -166,22 +165,22 @@ namespace Norlatia.Instalador
         {
             // Computed once per process, so a failed read stays empty for the rest of the run.
             if (novidades != null) return novidades;
-            List<string> varios = new List<string>();
+            List<string> linhas = new List<string>();
             try
             {
-                string texto = amb.KitExterno != null ? (IOFile.Exists(Path.Combine(amb.KitExterno, "NOVIDADES.txt")) ? IOFile.ReadAllText(Path.Combine(amb.KitExterno, "NOVIDADES.txt")) : null) : Pacote.LerTexto("NOVIDADES.txt");
+                string texto = amb.KitExterno != null ? (File.Exists(Path.Combine(amb.KitExterno, "NOVIDADES.txt")) ? File.ReadAllText(Path.Combine(amb.KitExterno, "NOVIDADES.txt")) : null) : Pacote.LerTexto("NOVIDADES.txt");
                 foreach (string linha in (texto ?? "").Split('\n'))
                 {
                     string l = linha.Trim();
                     // Blank lines are dropped and at most 15 lines are kept.
-                    if (l.Length > 0 && varios.Count < 15) varios.Add(l);
+                    if (l.Length > 0 && linhas.Count < 15) linhas.Add(l);
                 }
             }
             catch
             {
-                varios.Clear();
+                linhas.Clear();
             }
-            novidades = varios.ToArray();
+            novidades = linhas.ToArray();
             return novidades;
         }
 
@@ -190,10 +189,10 @@ namespace Norlatia.Instalador
         {
             string[] n = Novidades(amb);
             if (n.Length == 0) return "";
-            List<string> varios = new List<string>();
-            varios.Add("NOVIDADES DESTA VERSÃO");
-            foreach (string linha in n) varios.Add("• " + linha);
-            return string.Join("\r\n", varios.ToArray());
+            List<string> linhas = new List<string>();
+            linhas.Add("NOVIDADES DESTA VERSÃO");
+            foreach (string linha in n) linhas.Add("• " + linha);
+            return string.Join("\r\n", linhas.ToArray());
         }
     }
 }

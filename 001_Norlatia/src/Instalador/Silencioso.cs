@@ -417,17 +417,17 @@ namespace Norlatia.Instalador {
         }
 
         private static Control Achar(object alvo) {
-            string n = Convert.ToString(alvo);
+            string nome = Convert.ToString(alvo);
             int indice = 1;
-            int barra = n.LastIndexOf('#');
+            int cerquilha = nome.LastIndexOf('#');
             // "nome#n" picks the n-th match, counting from 1. "ok#2" is the second control named
             // "ok". A '#' in the first position is part of the name, and a non-numeric suffix
             // throws, which Tic turns into a failure.
-            if (barra > 0) { indice = int.Parse(n.Substring(barra + 1)); n = n.Substring(0, barra); }
+            if (cerquilha > 0) { indice = int.Parse(nome.Substring(cerquilha + 1)); nome = nome.Substring(0, cerquilha); }
             Form f = Frente();
             if (f == null) return null;
             List<Control> achados = new List<Control>();
-            Buscar(f, n, achados);
+            Buscar(f, nome, achados);
             // Too few matches gives null, so the step waits and retries instead of failing at
             // once.
             return achados.Count < indice ? null : achados[indice - 1];
